@@ -1,10 +1,9 @@
 using System.Security.Cryptography;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Windows;
 using JalsaVia.Services;
 
-namespace JalsaVia.Windows
+namespace JalsaVia.Services
 {
     public enum UpdateInstallOutcome
     {
