@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 
 namespace JalsaVia.Models
 {
@@ -58,5 +59,26 @@ namespace JalsaVia.Models
         public string[] SkipReasons { get; set; } = new string[0];
         public string[] FailureReasons { get; set; } = new string[0];
         public string[] SkippedRecordSamples { get; set; } = new string[0];
+
+        /// <summary>Counts one record left out (a skip) or refused (a failure), with its reason and a sample.</summary>
+        public void AddFailure(Device device, LogRecord record, string reason, bool isFailure)
+        {
+            if (isFailure)
+            {
+                FailedRecords++;
+                if (Array.IndexOf(FailureReasons, reason) < 0) FailureReasons = FailureReasons.Append(reason).ToArray();
+            }
+            else
+            {
+                SkippedRecords++;
+                if (Array.IndexOf(SkipReasons, reason) < 0) SkipReasons = SkipReasons.Append(reason).ToArray();
+            }
+            if (record != null && SkippedRecordSamples.Length < 5)
+            {
+                string sample = $"{device?.DisplayName} user={record.UserId} at={record.Timestamp}: {reason}";
+                FirstSkippedRecordSample ??= sample;
+                SkippedRecordSamples = SkippedRecordSamples.Append(sample).ToArray();
+            }
+        }
     }
 }

@@ -239,6 +239,20 @@ namespace JalsaVia.Services
         public Task AckResyncAsync(int companyId, string deviceId) =>
             SendAsync(HttpMethod.Post, _config.DevicesUrl + $"/{deviceId}/resync-ack?companyId={companyId}", new { }, default);
 
+        public Task UpdateDeviceLastSyncAsync(int companyId, string deviceId, DateTime lastSyncUtc) =>
+            SendAsync(HttpMethod.Post, _config.DevicesUrl + $"/{deviceId}/last-sync?companyId={companyId}",
+                new { lastSyncAt = lastSyncUtc.ToString("o") }, default);
+
+        /// <summary>Tells Crew which connector version last synced the device.</summary>
+        public Task StampConnectorVersionAsync(int companyId, string deviceId, string version) =>
+            SendAsync(HttpMethod.Post, _config.DevicesUrl + $"/{deviceId}/connector-version?companyId={companyId}",
+                new { version }, default);
+
+        /// <summary>The users enrolled on a device (biometric id to name), for Crew's employee mapping.</summary>
+        public Task UploadDeviceUsersAsync(int companyId, string deviceId, Dictionary<long, string> users) =>
+            SendAsync(HttpMethod.Post, _config.DevicesUrl + $"/{deviceId}/users?companyId={companyId}",
+                users.Select(u => new { biometricId = u.Key.ToString(), name = u.Value }).ToArray(), default);
+
         public Task ReportConnectorInstallAsync(int companyId, string installId, string version,
             string osVersion, string machineName, string cpu, int cores,
             long totalRamMb, long freeRamMb, long totalDiskMb, long freeDiskMb) =>

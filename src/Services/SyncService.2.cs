@@ -9,7 +9,7 @@ namespace JalsaVia.Services
 {
     public partial class SyncService : IDisposable
     {
-        public async Task<CompanySyncSummary> SyncSelectedCompanyAsync(AuthSession session)
+        public async Task<CompanySyncSummary> SyncSelectedCompanyAsync(AuthSession session, string onlyDeviceKey = null)
         {
             var summary = new CompanySyncSummary
             {
@@ -66,13 +66,16 @@ namespace JalsaVia.Services
                         break;
                     }
 
+                    if ((onlyDeviceKey != null && device.DeviceKey != onlyDeviceKey) || LocallyDeletedDeviceStore.IsLocallyDeleted(device.Id))
+                        continue;
+
                     // A device settled at another location is skipped unless a
                     // re-probe can be claimed for it.
                     if (DeviceLocationStore.IsOtherLocation(device)
                         && !DeviceLocationStore.TryClaimReprobe(device))
                         continue;
 
-                    var result = await SyncDeviceAsync(device, session, false);
+                    var result = await SyncDeviceAsync(device, session, onlyDeviceKey != null);
                     if (result?.OtherLocation == true) continue;
                     deviceResults.Add(result);
                     await StampConnectorVersionAsync(session, device, result);

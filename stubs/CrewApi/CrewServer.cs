@@ -27,6 +27,9 @@ public sealed class CrewServer : IAsyncDisposable
     public ConcurrentQueue<JObject> Installs { get; } = new();
     public ConcurrentQueue<string> ResyncAcks { get; } = new();
     public int UpdateDownloads => _updateDownloads;
+    /// <summary>Punches posted to the bulk-punch route, counted each time they are sent.</summary>
+    public int PunchesReceived => _punchesReceived;
+    private int _punchesReceived;
     private int _updateDownloads;
     public TimeSpan TokenLifetime { get; set; } = TimeSpan.FromHours(1);
     public string BaseUrl { get; private set; }
@@ -122,6 +125,21 @@ public sealed class CrewServer : IAsyncDisposable
             return Json(200, new { ok = true });
         }));
 
+        foreach (var field in new[] { "last-sync", "connector-version", "users" })
+        app.MapPost("/api/devices/{id}/" + field, async (HttpContext http, string id) =>
+        {
+            var body = JToken.Parse(await new StreamReader(http.Request.Body).ReadToEndAsync());
+            return Authorized(http, _ =>
+            {
+                var device = Devices(int.Parse(http.Request.Query["companyId"])).FirstOrDefault(d => (string)d["deviceId"] == id);
+                if (device == null) return Json(404, new { message = "Device not found." });
+                if (field == "last-sync") device["lastSyncAt"] = body["lastSyncAt"];
+                else if (field == "connector-version") device["connectorVersion"] = body["version"];
+                else device["enrolledUsers"] = body;
+                return Json(200, new { ok = true });
+            });
+        });
+
         app.MapPost("/api/attendance/bulk-punches", async (HttpContext http) =>
         {
             var body = await ReadAsync(http);
@@ -166,6 +184,7 @@ public sealed class CrewServer : IAsyncDisposable
         var failedIndexes = new List<int>();
         var reasons = new List<string>();
         var punches = (JArray)body["punches"];
+        Interlocked.Add(ref _punchesReceived, punches.Count);
         for (int i = 0; i < punches.Count; i++)
         {
             var punch = (JObject)punches[i];

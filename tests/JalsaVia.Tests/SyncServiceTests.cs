@@ -1,0 +1,152 @@
+using System.Net;
+using System.Net.Sockets;
+using JalsaVia.Models;
+using JalsaVia.Services;
+using JalsaVia.Stubs.Devices;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace JalsaVia.Tests;
+
+public class SyncServiceTests : IAsyncLifetime
+{
+    private CrewFixture _crew;
+    private SyncService _sync;
+    private readonly TrayManager _tray = new();
+    private readonly List<IDisposable> _devices = new();
+
+    public async Task InitializeAsync()
+    {
+        foreach (var queued in AttendanceUploadQueueStore.Load())
+            AttendanceUploadQueueStore.Remove(queued.Id);
+        _crew = await CrewFixture.SignedInAsync();
+        _crew.Server.Devices(10).Clear();
+        _sync = new SyncService(_crew.Config, _crew.Api, new Updater(_crew.Config));
+        _sync.SetTrayManager(_tray);
+    }
+
+    public async Task DisposeAsync()
+    {
+        _sync.Stop();
+        _devices.ForEach(d => d.Dispose());
+        await _crew.DisposeAsync();
+    }
+
+    // A CP PLUS device on the stand-in, listed in Crew under a fresh id.
+    private string AddCpPlusDevice(params FkPunch[] punches)
+    {
+        var device = new FkDevice(punches, cpVta: false);
+        _devices.Add(device);
+        return AddDevice(device.Port);
+    }
+
+    private string AddDevice(int port)
+    {
+        string id = Random.Shared.Next(10_000, 99_999).ToString();
+        _crew.Server.Devices(10).Add(new JObject
+        {
+            ["deviceId"] = id, ["name"] = "Door " + id, ["ipAddress"] = "127.0.0.1", ["port"] = port, ["way"] = "CPPLUS"
+        });
+        return id;
+    }
+
+    private static FkPunch Punch(long userId, double hoursAgo, int state = 0) =>
+        new(userId, DateTime.Now.AddHours(-hoursAgo).AddTicks(-(DateTime.Now.Ticks % TimeSpan.TicksPerSecond)), state);
+
+    [Fact]
+    public async Task CycleUploadsEachPunchOfTwoDevicesOnceAndTheNextCycleNothingNew()
+    {
+        AddCpPlusDevice(Punch(1, 3), Punch(2, 2));
+        AddCpPlusDevice(Punch(1, 1, state: 1));
+        _crew.Server.MarkPaid(10);
+        var firstCycle = new TaskCompletionSource();
+        _sync.StatusChanged += s => { if (!s.Running && s.LastSyncAt != null) firstCycle.TrySetResult(); };
+
+        _sync.Start(_crew.Session);
+        await firstCycle.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        _sync.Stop();
+
+        Assert.Equal(3, _crew.Server.Punches.Count);
+        Assert.Null(_sync.Status.LastError);
+        Assert.All(_crew.Server.Devices(10), d => Assert.NotNull(d["lastSyncAt"]));
+
+        await _sync.SyncNowAsync(_crew.Session);
+
+        Assert.Equal(3, _crew.Server.PunchesReceived);
+    }
+
+    [Fact]
+    public async Task UnpaidSubscriptionQueuesAndHoldsThePunchesUntilPaid()
+    {
+        AddCpPlusDevice(Punch(1, 3), Punch(2, 2));
+
+        await _sync.SyncNowAsync(_crew.Session);
+        await _sync.SyncNowAsync(_crew.Session);
+
+        Assert.Equal(2, AttendanceUploadQueueStore.CountQueuedPunches());
+        Assert.Empty(_crew.Server.Punches);
+
+        _crew.Server.MarkPaid(10);
+        await _sync.SyncNowAsync(_crew.Session);
+
+        Assert.Equal(2, _crew.Server.Punches.Count);
+        Assert.Equal(0, AttendanceUploadQueueStore.CountQueuedPunches());
+    }
+
+    [Fact]
+    public async Task RejectedSessionStopsTheCycleKeepsTheQueueAndNotifiesOnce()
+    {
+        AddCpPlusDevice(Punch(1, 3));
+        _crew.Server.MarkPaid(10);
+        await _crew.Api.RefreshSubscriptionAsync(10);
+        AttendanceUploadQueueStore.Enqueue(new QueuedAttendanceUpload
+        {
+            CompanyId = 10,
+            Punches = new[] { new BulkPunch { DeviceId = "101", BiometricId = "2", PunchTs = DateTimeOffset.Now.AddHours(-5).ToString("o") } }
+        });
+        _crew.Server.ExpireAccessTokens();
+        _crew.Server.User("admin")["active"] = false;
+
+        await _sync.SyncNowAsync(_crew.Session);
+        await _sync.SyncNowAsync(_crew.Session);
+
+        Assert.Equal(1, AttendanceUploadQueueStore.CountQueuedPunches());
+        Assert.Equal(0, _crew.Server.PunchesReceived);
+        var notice = Assert.Single(_tray.Notices);
+        Assert.Equal(AuthFailurePolicy.NoticeTitle, notice.Title);
+        Assert.Equal(_crew.Api.AuthSuspendedNotice, _sync.Status.LastError);
+    }
+
+    [Fact]
+    public async Task BatchRefusedForAnUnknownEmployeeIsPurgedFromTheQueue()
+    {
+        AddCpPlusDevice(Punch(1, 3), Punch(9, 2));
+        _crew.Server.MarkPaid(10);
+
+        await _sync.SyncNowAsync(_crew.Session);
+        Assert.Equal(2, AttendanceUploadQueueStore.CountQueuedPunches());
+
+        await _sync.SyncNowAsync(_crew.Session);
+
+        Assert.Equal(0, AttendanceUploadQueueStore.CountQueuedPunches());
+        Assert.Single(_crew.Server.Punches);
+        Assert.Contains("cannot be uploaded", _sync.Status.UploadDiagnostics.Message);
+    }
+
+    [Fact]
+    public async Task UnreachableDeviceGivesItsFriendlyErrorWhileTheOtherUploads()
+    {
+        var closed = new TcpListener(IPAddress.Loopback, 0);
+        closed.Start();
+        int closedPort = ((IPEndPoint)closed.LocalEndpoint).Port;
+        closed.Stop();
+        AddCpPlusDevice(Punch(1, 3));
+        AddDevice(closedPort);
+        _crew.Server.MarkPaid(10);
+
+        await _sync.SyncNowAsync(_crew.Session);
+
+        Assert.Single(_crew.Server.Punches);
+        Assert.StartsWith($"1 of 2 device(s) failed: Cannot reach 127.0.0.1:{closedPort}.", _sync.Status.LastError);
+    }
+}
