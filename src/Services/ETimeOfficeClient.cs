@@ -26,8 +26,12 @@ namespace JalsaVia.Services
         private readonly HttpClient _http;
         private readonly TimeSpan _timeout;
 
-        public ETimeOfficeClient(string corporateId, string username, string password, TimeSpan timeout)
+        private readonly string _baseUrl;
+
+        /// <param name="baseUrl">The API root (AppConfig.ETimeOfficeBaseUrl); null for the real one.</param>
+        public ETimeOfficeClient(string corporateId, string username, string password, TimeSpan timeout, string baseUrl = null)
         {
+            _baseUrl = string.IsNullOrWhiteSpace(baseUrl) ? BaseUrl : baseUrl.TrimEnd('/');
             _corporateId = corporateId ?? string.Empty;
             _username = username ?? string.Empty;
             _password = password ?? string.Empty;
@@ -49,7 +53,7 @@ namespace JalsaVia.Services
             string lastRecord,
             CancellationToken ct)
         {
-            var url = $"{BaseUrl}/DownloadLastPunchData?Empcode={Uri.EscapeDataString(empcode)}&LastRecord={Uri.EscapeDataString(lastRecord)}";
+            var url = $"{_baseUrl}/DownloadLastPunchData?Empcode={Uri.EscapeDataString(empcode)}&LastRecord={Uri.EscapeDataString(lastRecord)}";
             using var req = new HttpRequestMessage(HttpMethod.Get, url);
             req.Headers.Authorization = new AuthenticationHeaderValue("Basic", BuildAuthToken());
             req.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));

@@ -42,11 +42,16 @@ namespace JalsaVia.Services
                         DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var requestedAt) ? requestedAt : DateTime.UtcNow);
 
                 LogRecord[] records;
-                string way = device.NormalizedWay;
+                string way = device.NormalizedWay, cursor = null;
                 if (device.IsCpPlusWay)
                 {
                     stage = SyncFailureStage.ReadLogs;
                     records = await Task.Run(() => ReadCpPlus(device, resync, stats));
+                }
+                else if (way == "TIMEMACHINE")
+                {
+                    stage = SyncFailureStage.ReadLogs;
+                    (records, cursor) = await ReadETimeOfficeAsync(device);
                 }
                 else
                 {
@@ -86,6 +91,8 @@ namespace JalsaVia.Services
                 stats.LastSyncRange = $"{merge.RangeStartUtc:o} - {merge.RangeEndUtc:o}";
                 stats.CheckpointSummary = merge.CheckpointSummary;
                 result.PendingUnconfirmed = merge.ExistingPendingLogsQueued;
+                if (!string.IsNullOrWhiteSpace(cursor))
+                    ETimeOfficeMaxRecordStore.Save(device.DeviceKey, cursor);
 
                 bool hasBackendId = TryResolveBackendDeviceId(device, out _);
                 foreach (var record in merge.RecordsForUpload)
@@ -161,6 +168,34 @@ namespace JalsaVia.Services
                 VerifyMode = r.VerifyMode.ToString(CultureInfo.InvariantCulture),
                 DeviceSerialNumber = device.SerialNo
             }).ToArray();
+        }
+
+        private static readonly string[] ETimeOfficeDateFormats = { "dd/MM/yyyy HH:mm:ss", "dd/MM/yyyy HH:mm", "yyyy-MM-dd HH:mm:ss", "yyyy-MM-ddTHH:mm:ss" };
+
+        /// <summary>The punches after the device's e-timeoffice cursor, and the cursor to keep once they are stored.</summary>
+        private async Task<(LogRecord[] records, string cursor)> ReadETimeOfficeAsync(Device device)
+        {
+            string cursor = ETimeOfficeMaxRecordStore.Load(device.DeviceKey);
+            if (string.IsNullOrWhiteSpace(cursor))
+                cursor = RetryWindowStartUtc().ToLocalTime().ToString("MMyyyy", CultureInfo.InvariantCulture) + "$0";
+            using var client = new ETimeOfficeClient(device.CorporateId, device.Username, device.Password, DeviceTimeout, _config.ETimeOfficeBaseUrl);
+            var response = await client.DownloadLastPunchDataAsync("ALL", cursor, System.Threading.CancellationToken.None);
+            if (IsDetailedLogging(device))
+                LogDetail(device, $"e-timeoffice cursor {cursor} -> {response.MaxRecord}, {response.PunchData.Count} punch(es)");
+
+            var records = response.PunchData.Where(p => p != null).Select(p => new LogRecord
+            {
+                DeviceId = device.Id,
+                UserId = long.TryParse(p.Empcode, out var userId) ? userId : 0,
+                BiometricId = p.Empcode?.Trim(),
+                Name = p.Name?.Trim(),
+                Timestamp = DateTime.TryParseExact(p.PunchDate?.Trim(), ETimeOfficeDateFormats, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out var at)
+                    ? new DateTimeOffset(at).ToString("yyyy-MM-ddTHH:mm:sszzz", CultureInfo.InvariantCulture)
+                    : p.PunchDate,
+                Status = (p.MFlag ?? "").Trim().StartsWith("O", StringComparison.OrdinalIgnoreCase) ? 1 : 0,
+                AttendanceLogId = p.Id.ToString(CultureInfo.InvariantCulture)
+            }).ToArray();
+            return (records, string.IsNullOrWhiteSpace(response.MaxRecord) ? cursor : response.MaxRecord);
         }
 
         /// <summary>Remembers the devices Crew asked detailed logs for, until when.</summary>

@@ -149,4 +149,48 @@ public class SyncServiceTests : IAsyncLifetime
         Assert.Single(_crew.Server.Punches);
         Assert.StartsWith($"1 of 2 device(s) failed: Cannot reach 127.0.0.1:{closedPort}.", _sync.Status.LastError);
     }
+
+    private void AddTimeMachine(ETimeOfficeCloud cloud, string password)
+    {
+        _devices.Add(cloud);
+        _crew.Config.ETimeOfficeBaseUrl = cloud.BaseUrl;
+        string id = Random.Shared.Next(10_000, 99_999).ToString();
+        _crew.Server.Devices(10).Add(new JObject
+        {
+            ["deviceId"] = id, ["name"] = "Cloud " + id, ["way"] = "TIMEMACHINE",
+            ["corporateId"] = "CORP", ["username"] = "api", ["password"] = password
+        });
+    }
+
+    [Fact]
+    public async Task TimeMachinePunchesAreUploadedOnceAsTheCursorMovesOn()
+    {
+        var cloud = new ETimeOfficeCloud("CORP", "api", "secret", new[]
+        {
+            new ETimeOfficePunch("1", "Ravi Kumar", DateTime.Today.AddHours(-20)),
+            new ETimeOfficePunch("2", "Meena Iyer", DateTime.Today.AddHours(-19), "Out")
+        });
+        AddTimeMachine(cloud, "secret");
+        _crew.Server.MarkPaid(10);
+
+        await _sync.SyncNowAsync(_crew.Session);
+        string firstCursor = cloud.LastRecordAsked;
+        cloud.Punches.Add(new ETimeOfficePunch("1", "Ravi Kumar", DateTime.Today.AddHours(-18), "Out"));
+        await _sync.SyncNowAsync(_crew.Session);
+
+        Assert.Equal(3, _crew.Server.Punches.Count);
+        Assert.Equal(3, _crew.Server.PunchesReceived);
+        Assert.NotEqual(firstCursor, cloud.LastRecordAsked);
+        Assert.EndsWith("$2", cloud.LastRecordAsked);
+    }
+
+    [Fact]
+    public async Task TimeMachineWithWrongCredentialsGivesTheAuthenticationMessage()
+    {
+        AddTimeMachine(new ETimeOfficeCloud("CORP", "api", "secret", new ETimeOfficePunch[0]), "wrong");
+
+        await _sync.SyncNowAsync(_crew.Session);
+
+        Assert.Contains("e-timeoffice: authentication failed (HTTP 401)", _sync.Status.LastError);
+    }
 }
