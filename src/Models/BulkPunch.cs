@@ -44,4 +44,20 @@ namespace JalsaVia.Models
         public List<int> FailedIndexes { get; set; } = new List<int>();
         public bool HasFailures => FailedRecords > 0;
     }
+
+    /// <summary>A Crew employee and the biometric id that maps device punches to them.</summary>
+    public class CrewEmployee
+    {
+        [JsonProperty("biometricId")]
+        public string BiometricId { get; set; }
+
+        [JsonProperty("employeeId")]
+        public int EmployeeId { get; set; }
+
+        [JsonProperty("name")]
+        public string Name { get; set; }
+
+        [JsonProperty("exited")]
+        public bool Exited { get; set; }
+    }
 }

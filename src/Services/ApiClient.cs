@@ -248,6 +248,13 @@ namespace JalsaVia.Services
             SendAsync(HttpMethod.Post, _config.DevicesUrl + $"/{deviceId}/connector-version?companyId={companyId}",
                 new { version }, default);
 
+        /// <summary>Crew's employees of the company with their biometric ids.</summary>
+        public async Task<List<CrewEmployee>> GetEmployeesAsync(int companyId)
+        {
+            var body = await SendAsync(HttpMethod.Get, _config.Api($"companies/{companyId}/employees"), null, default);
+            return body?.ToObject<List<CrewEmployee>>() ?? new List<CrewEmployee>();
+        }
+
         /// <summary>The users enrolled on a device (biometric id to name), for Crew's employee mapping.</summary>
         public Task UploadDeviceUsersAsync(int companyId, string deviceId, Dictionary<long, string> users) =>
             SendAsync(HttpMethod.Post, _config.DevicesUrl + $"/{deviceId}/users?companyId={companyId}",

@@ -53,9 +53,20 @@ namespace JalsaVia.Services
                     stage = SyncFailureStage.ReadLogs;
                     (records, cursor) = await ReadETimeOfficeAsync(device);
                 }
-                else
+                else if (way == "BIOMAX")
                 {
                     throw new NotSupportedException($"{way} devices are not read by this connector yet.");
+                }
+                else
+                {
+                    // ESSL (the default way) and MATRIX speak the ZK protocol.
+                    var zk = await ReadZkAsync(device, session, stats);
+                    if (zk == null)
+                    {
+                        result.OtherLocation = true;
+                        return result;
+                    }
+                    records = zk;
                 }
                 stats.DirectFetchedLogs = records.Length;
 
@@ -170,6 +181,99 @@ namespace JalsaVia.Services
             }).ToArray();
         }
 
+        /// <summary>
+        /// Reads the device's users and punches over the ZK protocol; null when the device
+        /// is judged to be another location's (never reachable from this PC).
+        /// </summary>
+        private async Task<LogRecord[]> ReadZkAsync(Device device, AuthSession session, AttendanceUploadDiagnostics stats)
+        {
+            // MATRIX devices may expose only their web port; either port open is the preflight.
+            if (device.NormalizedWay == "MATRIX"
+                && !await NetworkDiscoveryService.CanReachDevicePortAsync(device.Ip, 80, System.Threading.CancellationToken.None)
+                && !await NetworkDiscoveryService.CanReachDevicePortAsync(device.Ip, device.EffectivePort, System.Threading.CancellationToken.None))
+                throw new IOException(DeviceErrorMessages.BuildDeviceUnavailableMessage(device));
+
+            ZkClient client;
+            try
+            {
+                client = await Task.Run(() => ZkClient.Connect(device.Ip, device.EffectivePort, device.EffectivePin, DeviceTimeout));
+            }
+            catch (IOException ex) when (ex.Message.StartsWith("Unable to connect"))
+            {
+                if (DeviceLocationStore.Observe(device, reached: false, unreachable: true))
+                    return null;
+                throw;
+            }
+
+            Dictionary<long, string> users;
+            List<ZkAttendance> punches;
+            using (client)
+            {
+                DeviceLocationStore.Observe(device, reached: true, unreachable: false);
+                string serial = client.ReadSerialNumber();
+                if (!string.IsNullOrWhiteSpace(device.SerialNo) && !string.IsNullOrWhiteSpace(serial)
+                    && !string.Equals(serial.Trim(), device.SerialNo.Trim(), StringComparison.OrdinalIgnoreCase))
+                {
+                    DeviceLocationStore.ForgetReached(device);
+                    throw new IOException($"Serial number mismatch: expected {device.SerialNo.Trim()}, the device answering is {serial.Trim()}.");
+                }
+                SetProgress(device, "Reading users", 30);
+                users = client.ReadUsers();
+                EnrolledUserStore.Save(device.DeviceKey, users);
+                SetProgress(device, "Reading logs", 45);
+                punches = client.ReadAttendance();
+            }
+            stats.TotalRawFetchedLogs = punches.Count;
+            await UpdateFetchUsersSnapshotAsync(device, session, users, punches);
+
+            return punches.Select(p => new LogRecord
+            {
+                DeviceId = device.Id,
+                UserId = p.UserId,
+                BiometricId = p.UserId.ToString(CultureInfo.InvariantCulture),
+                Name = users.TryGetValue(p.UserId, out var name) ? name : null,
+                Timestamp = new DateTimeOffset(DateTime.SpecifyKind(p.Timestamp, DateTimeKind.Local)).ToString("yyyy-MM-ddTHH:mm:sszzz", CultureInfo.InvariantCulture),
+                Status = p.State,
+                VerifyMode = p.VerifyMode.ToString(CultureInfo.InvariantCulture),
+                DeviceSerialNumber = device.SerialNo
+            }).ToArray();
+        }
+
+        /// <summary>
+        /// The fetch-users view of the device: its users split by Crew's employee mapping into
+        /// Tracked (an active employee), Exited (a former one) and Untracked (none), with each one's last punch.
+        /// </summary>
+        private async Task UpdateFetchUsersSnapshotAsync(Device device, AuthSession session, Dictionary<long, string> users, List<ZkAttendance> punches)
+        {
+            List<CrewEmployee> employees;
+            try
+            {
+                employees = await _api.GetEmployeesAsync(session.CompanyId);
+            }
+            catch (Exception ex)
+            {
+                Logger.Log($"[Sync] {device.DisplayName}: employee mapping not read, fetch-users left as it was: {ex.Message}");
+                return;
+            }
+            var byBiometricId = employees.Where(e => !string.IsNullOrWhiteSpace(e.BiometricId))
+                .GroupBy(e => e.BiometricId.Trim()).ToDictionary(g => g.Key, g => g.First());
+            var lastPunch = punches.GroupBy(p => p.UserId).ToDictionary(g => g.Key, g => g.Max(p => p.Timestamp));
+            var rows = users.Select(u => (Employee: byBiometricId.TryGetValue(u.Key.ToString(CultureInfo.InvariantCulture), out var e) ? e : null,
+                Row: new FetchUsersRowSnapshot
+                {
+                    BiometricDeviceId = u.Key.ToString(CultureInfo.InvariantCulture),
+                    Name = u.Value,
+                    LastPunchTime = lastPunch.TryGetValue(u.Key, out var at) ? at.ToString("dd-MM-yyyy HH:mm:ss", CultureInfo.InvariantCulture) : null
+                })).ToList();
+            FetchUsersStatusStore.Update(FetchUsersStatusStore.KeyFor(device), new FetchUsersDeviceSnapshot
+            {
+                UpdatedAtLocal = DateTime.Now,
+                Tracked = rows.Where(r => r.Employee != null && !r.Employee.Exited).Select(r => r.Row).ToArray(),
+                Exited = rows.Where(r => r.Employee?.Exited == true).Select(r => r.Row).ToArray(),
+                Untracked = rows.Where(r => r.Employee == null).Select(r => r.Row).ToArray()
+            });
+        }
+
         private static readonly string[] ETimeOfficeDateFormats = { "dd/MM/yyyy HH:mm:ss", "dd/MM/yyyy HH:mm", "yyyy-MM-dd HH:mm:ss", "yyyy-MM-ddTHH:mm:ss" };
 
         /// <summary>The punches after the device's e-timeoffice cursor, and the cursor to keep once they are stored.</summary>
@@ -233,17 +337,16 @@ namespace JalsaVia.Services
         private SyncFailure ResolveSyncFailure(Device device, SyncFailureStage stage, Exception ex)
         {
             string friendly;
-            string endpoint = device == null ? null : $"{device.Ip}:{device.EffectivePort}";
             if (AuthFailurePolicy.IsAuthFailure((ex as ApiException)?.StatusCode, ex.Message) || _api.IsAuthSuspended)
                 friendly = AuthFailurePolicy.QueuedWhileSuspendedReason;
             else if (ex is ApiException)
                 friendly = ex.Message;
             else if (stage == SyncFailureStage.ApiPush && (ex is HttpRequestException || ex is TaskCanceledException || ex is TimeoutException))
                 friendly = "Crew could not be reached - queued for upload once connectivity is back.";
-            else if (ex is SocketException || ex is TimeoutException || (ex is IOException && ex.Message.StartsWith("Unable to connect")))
-                friendly = $"Cannot reach {endpoint}. Check device power, IP address, network cable/Wi-Fi, Windows firewall, and VM network mode.";
             else if (ex is FormatException)
                 friendly = $"Attendance records of {device?.DisplayName} could not be read - this machine's record format isn't supported yet.";
+            else if (!string.IsNullOrWhiteSpace(device?.Ip) && (ex is IOException || ex is SocketException || ex is TimeoutException))
+                friendly = DeviceErrorMessages.NormalizeDeviceErrorMessage(device, ex);
             else
                 friendly = ex.Message;
             Logger.Log($"[Sync] {device?.DisplayName ?? "upload"} failed at {stage}: {ex}");

@@ -21,6 +21,7 @@ using Newtonsoft.Json;
 using JalsaVia.Models;
 using JalsaVia.Security;
 using JalsaVia.Services;
+using static JalsaVia.Services.DeviceErrorMessages;
 
 namespace JalsaVia.Windows
 {
@@ -180,9 +181,6 @@ namespace JalsaVia.Windows
             ShowEmptyDeviceHint(detail);
             UpdateDeviceToolbarState();
         }
-
-        private static string TruncateMsg(string s, int max) =>
-            string.IsNullOrEmpty(s) || s.Length <= max ? s : s.Substring(0, max) + "…";
 
         private void HideDiscoveryPanel()
         {

@@ -113,6 +113,9 @@ public sealed class CrewServer : IAsyncDisposable
                 ? Json(200, new { active = true, code = (string)null })
                 : Json(200, new { active = false, code = "ACCOUNT_NOT_RENEWED" })));
 
+        app.MapGet("/api/companies/{id:int}/employees", (HttpContext http, int id) => Authorized(http, _ =>
+            Json(200, Employees(id))));
+
         app.MapGet("/api/devices", (HttpContext http) => Authorized(http, _ =>
             Json(200, Devices(int.Parse(http.Request.Query["companyId"])))));
 

@@ -193,4 +193,77 @@ public class SyncServiceTests : IAsyncLifetime
 
         Assert.Contains("e-timeoffice: authentication failed (HTTP 401)", _sync.Status.LastError);
     }
+
+    private (ZkDevice Zk, Device Device) AddEsslDevice(int deviceCommKey, string savedCommKey, params FkPunch[] punches)
+    {
+        var zk = new ZkDevice("ZK" + Random.Shared.Next(1000, 9999), deviceCommKey);
+        zk.Users.AddRange(new[] { new ZkUser(1, "Ravi Kumar"), new ZkUser(3, "John Paul"), new ZkUser(7, "Guest") });
+        zk.Punches.AddRange(punches);
+        _devices.Add(zk);
+        string id = Random.Shared.Next(10_000, 99_999).ToString();
+        var json = new JObject
+        {
+            ["deviceId"] = id, ["name"] = "Gate " + id, ["ipAddress"] = "127.0.0.1", ["port"] = zk.Port,
+            ["way"] = "ESSL", ["serialNo"] = zk.SerialNumber, ["commKey"] = savedCommKey
+        };
+        _crew.Server.Devices(10).Add(json);
+        return (zk, json.ToObject<Device>());
+    }
+
+    [Fact]
+    public async Task EsslPunchesAreUploadedOnceWithTheNamesOnTheDevice()
+    {
+        AddEsslDevice(1234, "1234", Punch(1, 3), Punch(1, 1, state: 1));
+        _crew.Server.MarkPaid(10);
+
+        await _sync.SyncNowAsync(_crew.Session);
+        await _sync.SyncNowAsync(_crew.Session);
+
+        Assert.Equal(2, _crew.Server.PunchesReceived);
+        Assert.All(_crew.Server.Punches.Values, p => Assert.Equal("Ravi Kumar", (string)p["name"]));
+    }
+
+    [Fact]
+    public async Task WrongCommKeyGivesTheCommKeyMessage()
+    {
+        var (zk, _) = AddEsslDevice(1234, "4321", Punch(1, 3));
+
+        await _sync.SyncNowAsync(_crew.Session);
+
+        Assert.Equal($"1 of 1 device(s) failed: Invalid Comm Key for 127.0.0.1:{zk.Port}. Click Connect/Edit and enter the correct Comm Key.",
+            _sync.Status.LastError);
+    }
+
+    [Fact]
+    public async Task DeviceNeverReachedBecomesAnotherLocationsAndIsSkipped()
+    {
+        var (zk, device) = AddEsslDevice(0, "", Punch(1, 3));
+        zk.Dispose();
+
+        for (int i = 1; i < DeviceLocationPolicy.OtherLocationThreshold; i++)
+        {
+            await _sync.SyncNowAsync(_crew.Session);
+            Assert.StartsWith("1 of 1 device(s) failed: Cannot reach", _sync.Status.LastError);
+        }
+        await _sync.SyncNowAsync(_crew.Session);
+        await _sync.SyncNowAsync(_crew.Session);
+
+        Assert.True(DeviceLocationStore.IsOtherLocation(device));
+        Assert.Null(_sync.Status.LastError);
+    }
+
+    [Fact]
+    public async Task FetchUsersSnapshotSplitsTheDeviceUsersAsCrewMapsThem()
+    {
+        var (_, device) = AddEsslDevice(0, "", Punch(1, 3));
+
+        await _sync.SyncNowAsync(_crew.Session);
+
+        var snapshot = FetchUsersStatusStore.Get(FetchUsersStatusStore.KeyFor(device));
+        Assert.Equal(new[] { "Ravi Kumar" }, snapshot.Tracked.Select(r => r.Name));
+        Assert.Equal(new[] { "John Paul" }, snapshot.Exited.Select(r => r.Name));
+        Assert.Equal(new[] { "Guest" }, snapshot.Untracked.Select(r => r.Name));
+        Assert.NotNull(snapshot.Tracked[0].LastPunchTime);
+        Assert.Null(snapshot.Untracked[0].LastPunchTime);
+    }
 }
