@@ -3,10 +3,13 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.Odbc;
 using System.Globalization;
 using System.Linq;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Threading.Tasks;
+using JalsaVia.Models;
 
 namespace JalsaVia.Services
 {
@@ -190,6 +193,113 @@ namespace JalsaVia.Services
                 _lastUtc[key] = nowUtc;
                 return true;
             }
+        }
+    }
+
+    /// <summary>
+    /// Reads the attendance rows a BIOMAX device pushes into the Smart Office database
+    /// (table Att: SerialNo, UserId, LogDateTime, InOutMode) over ODBC, with the driver
+    /// the settings name, on the server at the device's address.
+    /// </summary>
+    public sealed class BiomaxOdbcPushProvider
+    {
+        private readonly string _connectionString;
+        private readonly string _dataSource;
+
+        public BiomaxOdbcPushProvider(string odbcDriver, Device device)
+        {
+            _dataSource = device.Ip;
+            var builder = new OdbcConnectionStringBuilder { Driver = odbcDriver };
+            builder["Server"] = device.Ip;
+            if (device.Port > 0) builder["Port"] = device.Port;
+            builder["Database"] = device.EffectiveSqlDatabaseName;
+            if (string.IsNullOrWhiteSpace(device.Username))
+                builder["Trusted_Connection"] = "yes";
+            else
+            {
+                builder["Uid"] = device.Username;
+                builder["Pwd"] = device.Password ?? "";
+            }
+            _connectionString = builder.ConnectionString;
+        }
+
+        /// <summary>The serial's Att rows at or after <paramref name="fromLocal"/> (all when null), oldest first.</summary>
+        public Task<List<LogRecord>> ReadAttFromAsync(string serialNo, DateTime? fromLocal) => Task.Run(() =>
+        {
+            using var connection = Open();
+            using var command = connection.CreateCommand();
+            command.CommandText = "SELECT UserId, LogDateTime, InOutMode FROM Att WHERE SerialNo = ? AND LogDateTime >= ? ORDER BY LogDateTime";
+            command.Parameters.Add(new OdbcParameter("serial", OdbcType.VarChar) { Value = serialNo ?? "" });
+            command.Parameters.Add(new OdbcParameter("from", OdbcType.DateTime) { Value = fromLocal ?? new DateTime(2000, 1, 1) });
+            var rows = new List<LogRecord>();
+            using var reader = command.ExecuteReader();
+            while (reader.Read())
+            {
+                string userId = Convert.ToString(reader.GetValue(0), CultureInfo.InvariantCulture)?.Trim();
+                var at = DateTime.SpecifyKind(reader.GetDateTime(1), DateTimeKind.Local);
+                rows.Add(new LogRecord
+                {
+                    UserId = long.TryParse(userId, out var id) ? id : 0,
+                    BiometricId = userId,
+                    Timestamp = new DateTimeOffset(at).ToString("yyyy-MM-ddTHH:mm:sszzz", CultureInfo.InvariantCulture),
+                    Status = reader.IsDBNull(2) ? 0 : Convert.ToInt32(reader.GetValue(2), CultureInfo.InvariantCulture),
+                    DeviceSerialNumber = serialNo
+                });
+            }
+            return rows;
+        });
+
+        /// <summary>Which server and database the connection reaches, and the serial's newest row.</summary>
+        public Task<BiomaxSqlProbe> QueryHealthCheckAsync(string serialNo) => Task.Run(() =>
+        {
+            var probe = new BiomaxSqlProbe { DataSource = _dataSource };
+            using var connection = Open();
+            try
+            {
+                using var identity = connection.CreateCommand();
+                identity.CommandText = "SELECT @@SERVERNAME, @@SERVICENAME, DB_NAME()";
+                using var reader = identity.ExecuteReader();
+                if (reader.Read())
+                {
+                    probe.ServerName = reader.IsDBNull(0) ? null : reader.GetString(0);
+                    probe.ServiceName = reader.IsDBNull(1) ? null : reader.GetString(1);
+                    probe.DatabaseName = reader.IsDBNull(2) ? null : reader.GetString(2);
+                }
+            }
+            catch (OdbcException)
+            {
+                // Not SQL Server: the identity stays unknown.
+            }
+            using var newest = connection.CreateCommand();
+            newest.CommandText = "SELECT MAX(LogDateTime) FROM Att WHERE SerialNo = ?";
+            newest.Parameters.Add(new OdbcParameter("serial", OdbcType.VarChar) { Value = serialNo ?? "" });
+            var value = newest.ExecuteScalar();
+            probe.SerialNewestLogDateTime = value is DateTime at ? at : null;
+            return probe;
+        });
+
+        /// <summary>The newest Att row of each serial, newest first.</summary>
+        public Task<BiomaxSerialNewest[]> QueryNewestPerSerialAsync(int top = 10) => Task.Run(() =>
+        {
+            using var connection = Open();
+            using var command = connection.CreateCommand();
+            command.CommandText = "SELECT SerialNo, MAX(LogDateTime) FROM Att GROUP BY SerialNo";
+            var list = new List<BiomaxSerialNewest>();
+            using var reader = command.ExecuteReader();
+            while (reader.Read())
+                list.Add(new BiomaxSerialNewest
+                {
+                    SerialNo = reader.IsDBNull(0) ? null : Convert.ToString(reader.GetValue(0), CultureInfo.InvariantCulture),
+                    NewestLogDateTime = reader.IsDBNull(1) ? null : reader.GetDateTime(1)
+                });
+            return list.OrderByDescending(s => s.NewestLogDateTime).Take(top).ToArray();
+        });
+
+        private OdbcConnection Open()
+        {
+            var connection = new OdbcConnection(_connectionString);
+            connection.Open();
+            return connection;
         }
     }
 }

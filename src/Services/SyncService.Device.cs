@@ -55,7 +55,8 @@ namespace JalsaVia.Services
                 }
                 else if (way == "BIOMAX")
                 {
-                    throw new NotSupportedException($"{way} devices are not read by this connector yet.");
+                    stage = SyncFailureStage.ReadLogs;
+                    records = await ReadBiomaxAsync(device, resync);
                 }
                 else
                 {
@@ -272,6 +273,43 @@ namespace JalsaVia.Services
                 Exited = rows.Where(r => r.Employee?.Exited == true).Select(r => r.Row).ToArray(),
                 Untracked = rows.Where(r => r.Employee == null).Select(r => r.Row).ToArray()
             });
+        }
+
+        private readonly WarningThrottle _biomaxWarnThrottle = new WarningThrottle(BiomaxStaleness.WarningInterval);
+        private readonly WarningThrottle _biomaxInfoThrottle = new WarningThrottle(BiomaxStaleness.RemoteInfoInterval);
+
+        /// <summary>
+        /// The Att rows the device wrote since its checkpoint; warns (throttled) when its
+        /// serial's newest row is stale, naming the serials that do have newer rows.
+        /// </summary>
+        private async Task<LogRecord[]> ReadBiomaxAsync(Device device, bool resync)
+        {
+            string serial = device.SerialNo?.Trim();
+            var provider = new BiomaxOdbcPushProvider(_config.OdbcDriver, device);
+            var checkpoint = resync ? null : BiometricAttendanceStore.GetCheckpoint(device);
+            var rows = await provider.ReadAttFromAsync(serial, checkpoint?.LastPunchUtc?.ToLocalTime());
+
+            DateTime? newest = rows.Count > 0
+                ? rows.Max(r => BiometricAttendanceStore.TryGetPunchUtc(r.Timestamp, out var utc) ? utc : DateTime.MinValue).ToLocalTime()
+                : checkpoint?.LastPunchUtc?.ToLocalTime();
+            string key = BiomaxStaleness.DeviceThrottleKey(device.DeviceKey, serial);
+            DateTime nowUtc = DateTime.UtcNow;
+            if (BiomaxStaleness.IsStale(newest, DateTime.Now, BiomaxStaleness.StaleThreshold) && _biomaxWarnThrottle.CanFire(key, nowUtc))
+            {
+                var probe = await provider.QueryHealthCheckAsync(serial);
+                var topSerials = await provider.QueryNewestPerSerialAsync();
+                if (_biomaxWarnThrottle.TryAcquire(key, nowUtc))
+                {
+                    string warning = BiomaxStaleness.BuildWarning(serial, probe.SerialNewestLogDateTime ?? newest, DateTime.Now, topSerials,
+                        _biomaxInfoThrottle.TryAcquire(key, nowUtc) ? probe.DescribeIdentity() : null);
+                    Logger.Log(warning);
+                    RemoteLogShipper.Enqueue("WARN", warning, TryResolveBackendDeviceId(device, out var id) ? id : null);
+                }
+            }
+            if (IsDetailedLogging(device))
+                LogDetail(device, $"Att rows read for serial {serial}: {rows.Count}, newest {newest:o}");
+            foreach (var row in rows) row.DeviceId = device.Id;
+            return rows.ToArray();
         }
 
         private static readonly string[] ETimeOfficeDateFormats = { "dd/MM/yyyy HH:mm:ss", "dd/MM/yyyy HH:mm", "yyyy-MM-dd HH:mm:ss", "yyyy-MM-ddTHH:mm:ss" };

@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using JalsaVia.Models;
 using JalsaVia.Services;
 using JalsaVia.Stubs.Devices;
+using System.Data.Odbc;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -265,5 +266,66 @@ public class SyncServiceTests : IAsyncLifetime
         Assert.Equal(new[] { "Guest" }, snapshot.Untracked.Select(r => r.Name));
         Assert.NotNull(snapshot.Tracked[0].LastPunchTime);
         Assert.Null(snapshot.Untracked[0].LastPunchTime);
+    }
+
+    // The Smart Office database .ci/run starts (MariaDB), where a BIOMAX device's rows land.
+    private const string OdbcDriver = "MariaDB Unicode";
+
+    private static void InsertAtt(string serial, long userId, DateTime at, int inOut = 0)
+    {
+        using var connection = new OdbcConnection($"Driver={{{OdbcDriver}}};Server=127.0.0.1;Port=3306;Database=SmartOfficedb;Uid=jalsavia;Pwd=jalsavia;");
+        connection.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = "INSERT INTO Att (SerialNo, UserId, LogDateTime, InOutMode) VALUES (?, ?, ?, ?)";
+        command.Parameters.Add(new OdbcParameter("s", serial));
+        command.Parameters.Add(new OdbcParameter("u", userId.ToString()));
+        command.Parameters.Add(new OdbcParameter("t", OdbcType.DateTime) { Value = at.AddTicks(-(at.Ticks % TimeSpan.TicksPerSecond)) });
+        command.Parameters.Add(new OdbcParameter("i", inOut));
+        command.ExecuteNonQuery();
+    }
+
+    private string AddBiomax(string serial)
+    {
+        _crew.Config.OdbcDriver = OdbcDriver;
+        string id = Random.Shared.Next(10_000, 99_999).ToString();
+        _crew.Server.Devices(10).Add(new JObject
+        {
+            ["deviceId"] = id, ["name"] = "Biomax " + id, ["ipAddress"] = "127.0.0.1", ["port"] = 3306, ["way"] = "BIOMAX",
+            ["serialNo"] = serial, ["username"] = "jalsavia", ["password"] = "jalsavia"
+        });
+        return id;
+    }
+
+    [Fact]
+    public async Task BiomaxAttRowsAreUploadedOnce()
+    {
+        string serial = "BMX" + Guid.NewGuid().ToString("N")[..8];
+        AddBiomax(serial);
+        InsertAtt(serial, 1, DateTime.Now.AddHours(-3));
+        _crew.Server.MarkPaid(10);
+
+        await _sync.SyncNowAsync(_crew.Session);
+        InsertAtt(serial, 2, DateTime.Now.AddHours(-1), inOut: 1);
+        await _sync.SyncNowAsync(_crew.Session);
+
+        Assert.Equal(2, _crew.Server.Punches.Count);
+        Assert.Equal(2, _crew.Server.PunchesReceived);
+    }
+
+    [Fact]
+    public async Task StaleBiomaxSerialWarnsOnceAndNamesTheNewerSerial()
+    {
+        string serial = "BMX" + Guid.NewGuid().ToString("N")[..8], other = serial + "N";
+        AddBiomax(serial);
+        InsertAtt(serial, 1, DateTime.Now.AddDays(-3));
+        InsertAtt(other, 1, DateTime.Now.AddMinutes(-5));
+
+        await _sync.SyncNowAsync(_crew.Session);
+        await _sync.SyncNowAsync(_crew.Session);
+
+        var warning = Assert.Single(_crew.Server.Logs, l => ((string)l["Message"]).Contains("Biomax Att table stale for serial " + serial));
+        Assert.Equal("WARN", (string)warning["Level"]);
+        string message = (string)warning["Message"];
+        Assert.Contains(other, message[message.IndexOf("Other serial(s) have newer rows (")..]);
     }
 }
