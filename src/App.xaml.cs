@@ -166,7 +166,7 @@ namespace JalsaVia
 
             Logger.Init(Path.Combine(appDataDir, "logs"));
             Logger.Log($"[App] JalsaVia v{AppVersion} starting (WPF / SoftwareRender)");
-            Logger.Log($"[App] OS: {Windows.WindowsCompatibility.OsVersionLabel()}");
+            Logger.Log($"[App] OS: {JalsaVia.Windows.WindowsCompatibility.OsVersionLabel()}");
 
             DeviceCredentialStore.Init(appDataDir);
             // Last-good device cache - an empty API answer can never reach the machine
@@ -179,6 +179,7 @@ namespace JalsaVia
             Logger.Log($"[App] Config: {configPath}");
 
             var config = AppConfig.Load(configPath);
+            NetworkDiscoveryService.Subnets = config.DiscoverySubnets;
             var sessionStore = new SessionStore(appDataDir);
             var api = new ApiClient(config);
             // Arm the on-disk gate-state cache before the first gate call the app makes.
@@ -187,7 +188,8 @@ namespace JalsaVia
             var updater = new Updater(config);
             var sync = new SyncService(config, api, updater);
 
-            AutoStart.Enable();
+            if (!AutoStart.TurnedOffByUser)
+                AutoStart.Enable();
 
             _tray = new TrayManager();
             sync.SetTrayManager(_tray);
@@ -220,6 +222,8 @@ namespace JalsaVia
 
                 api.AccessTokenRefreshed += (newToken, newRefreshToken) =>
                 {
+                    // After a sign-out and a new sign-in, the new session saves its own tokens.
+                    if (!ReferenceEquals(sessionStore.Load(), session)) return;
                     session.Token = newToken;
                     if (!string.IsNullOrWhiteSpace(newRefreshToken))
                         session.RefreshToken = newRefreshToken;

@@ -236,6 +236,15 @@ namespace JalsaVia.Services
             };
         }
 
+        public Task AddDeviceAsync(int companyId, Device device) =>
+            SendAsync(HttpMethod.Post, _config.DevicesUrl + "?companyId=" + companyId, device, default);
+
+        public Task UpdateDeviceAsync(int companyId, Device device) =>
+            SendAsync(HttpMethod.Put, _config.DevicesUrl + $"/{device.Id}?companyId={companyId}", device, default);
+
+        public Task DeleteDeviceAsync(int companyId, string deviceId) =>
+            SendAsync(HttpMethod.Delete, _config.DevicesUrl + $"/{deviceId}?companyId={companyId}", null, default);
+
         public Task AckResyncAsync(int companyId, string deviceId) =>
             SendAsync(HttpMethod.Post, _config.DevicesUrl + $"/{deviceId}/resync-ack?companyId={companyId}", new { }, default);
 

@@ -255,6 +255,55 @@ namespace JalsaVia.Services
             }
         }
 
+        /// <summary>
+        /// The device's punches for the logs view, newest first, each with its upload state:
+        /// those this PC read, and those of the legacy store not read again since.
+        /// </summary>
+        public static DeviceLogsLoadResult LoadDeviceLogs(Device device)
+        {
+            List<LogRecord> records;
+            DateTime? lastUploadedUtc;
+            var known = new HashSet<string>();
+            lock (Lock)
+            {
+                var state = LoadUnsafe();
+                var entries = state.Entries.Where(e => e.DeviceKey == device.DeviceKey).ToList();
+                records = entries.Select(e =>
+                {
+                    known.Add(e.Hash);
+                    return new LogRecord
+                    {
+                        DeviceId = e.DeviceBackendId, UserId = e.EmployeeId, BiometricId = e.BiometricId, Name = e.Name,
+                        Timestamp = e.Timestamp, Status = e.Status, VerifyMode = e.VerifyMode,
+                        SyncStatus = e.UploadedAtUtc.HasValue ? "Uploaded" : "Pending"
+                    };
+                }).ToList();
+                lastUploadedUtc = state.Checkpoints.FirstOrDefault(c => c.DeviceKey == device.DeviceKey)?.LastUploadedAtUtc;
+            }
+
+            int fromThisPc = records.Count;
+            foreach (var legacy in LegacyAttendanceStore.LoadForDevice(device))
+            {
+                string biometricId = legacy.BiometricId ?? legacy.UserId.ToString(CultureInfo.InvariantCulture);
+                if (TryGetPunchUtc(legacy.Timestamp, out var utc) && known.Add(HashOf(device.DeviceKey, biometricId, utc, legacy.Status)))
+                {
+                    legacy.SyncStatus = "Earlier version";
+                    records.Add(legacy);
+                }
+            }
+
+            var times = records.Select(r => TryGetPunchUtc(r.Timestamp, out var utc) ? utc : DateTime.MinValue).ToList();
+            return new DeviceLogsLoadResult
+            {
+                Records = records.OrderByDescending(r => TryGetPunchUtc(r.Timestamp, out var utc) ? utc : DateTime.MinValue).ToArray(),
+                FromUtc = times.Count == 0 ? default : times.Min(),
+                ToUtc = times.Count == 0 ? default : times.Max(),
+                SourceSummary = $"{fromThisPc} punch(es) read by this PC, {records.Count - fromThisPc} from the earlier version's store",
+                WarningMessage = records.Any(r => r.SyncStatus == "Pending") ? "Some punches are not uploaded yet; they go up with the next sync." : null,
+                LastSyncedAtUtc = lastUploadedUtc
+            };
+        }
+
         public static bool IsLegacyBackfillDone(Device device)
         {
             lock (Lock)

@@ -60,9 +60,6 @@ namespace JalsaVia.Services
             }
         }
 
-        public static Task ScanAsync(Action<DiscoveredDevice> onFound, CancellationToken ct) =>
-            ScanCoreAsync(onFound, ct, null);
-
         private static async Task<int> ScanCoreAsync(Action<DiscoveredDevice> onFound, CancellationToken ct, Action<int> remaining)
         {
             var probes = CandidateHosts()

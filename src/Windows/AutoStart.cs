@@ -88,10 +88,25 @@ namespace JalsaVia.Windows
             }
         }
 
+        // Marks that the user switched autostart off in Settings, so a start does not turn it on again.
+        private static readonly string TurnedOffMarker = System.IO.Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VendorCo", "JalsaVia", "autostart_off");
+
+        public static bool TurnedOffByUser => System.IO.File.Exists(TurnedOffMarker);
+
         public static void Set(bool enabled)
         {
             if (enabled) Enable();
             else Disable();
+            try
+            {
+                if (enabled) System.IO.File.Delete(TurnedOffMarker);
+                else System.IO.File.WriteAllText(TurnedOffMarker, DateTime.Now.ToString("o"));
+            }
+            catch (Exception ex)
+            {
+                Logger.Log($"[AutoStart] Could not record the choice: {ex.Message}");
+            }
         }
     }
 }

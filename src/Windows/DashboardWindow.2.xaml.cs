@@ -39,10 +39,10 @@ namespace JalsaVia.Windows
 
         private async Task StartDeviceDiscoveryAsync()
         {
-            if (_activeCompany == null || _discovering || _discoveryService.IsScanning) return;
+            if (_session == null || _discovering || _discovery.IsScanning) return;
 
             _discovering = true;
-            _discoveryService.TryCancelActiveScan();
+            _discovery.TryCancelActiveScan();
             _discoveryCts?.Dispose();
             _discoveryCts = new CancellationTokenSource();
             var token = _discoveryCts.Token;
@@ -57,7 +57,7 @@ namespace JalsaVia.Windows
             bool scanFinished = false;
             try
             {
-                await _discoveryService.DiscoverAsync(OnDiscoveredDevice, token);
+                await _discovery.DiscoverAsync(OnDiscoveredDevice, token);
                 scanFinished = true;
             }
             catch (OperationCanceledException) { }
@@ -69,7 +69,7 @@ namespace JalsaVia.Windows
                     await Dispatcher.InvokeAsync(() =>
                     {
                         if (_rows.Count == 0)
-                            SetDiscovery("Error", TruncateMsg(ex.Message, 160), showLinkAction: true);
+                            SetDiscovery("Error", TruncateMsg(ex.Message, 160), isError: true);
                     });
             }
             finally
@@ -90,16 +90,6 @@ namespace JalsaVia.Windows
             }
         }
 
-        private void OnDiscoveredDevice(DiscoveredDevice d)
-        {
-            var sub = string.IsNullOrWhiteSpace(_activeCompany?.SubscriberId)
-                ? _settings?.SubscriberId
-                : _activeCompany!.SubscriberId;
-            if (!string.IsNullOrWhiteSpace(sub))
-                d.MachineId = $"{sub}-{d.DeviceId}";
-            _discoveredDevices[d.DeviceId] = d;
-        }
-
         private void ShowDiscoveryPanel()
         {
             if (_rows.Count == 0)
@@ -114,48 +104,12 @@ namespace JalsaVia.Windows
             UpdateDeviceToolbarState();
         }
 
-        private void SetDiscovery(string status, string detail, bool showLinkAction = false, bool isPing = false)
-        {
-            if (pnlDevices != null) pnlDevices.Visibility = Visibility.Visible;
-
-            if (_rows.Count > 0 && bdDeviceGrid != null) bdDeviceGrid.Visibility = Visibility.Visible;
-            if (_rows.Count > 0 && btnAddDevice != null) btnAddDevice.Visibility = Visibility.Visible;
-
-            if (string.Equals(status, "Done", StringComparison.OrdinalIgnoreCase))
-            {
-                if (_rows.Count == 0)
-                    ShowEmptyDiscoveryPanel();
-                else
-                    HideDiscoveryPanel();
-                return;
-            }
-
-            if (pnlDiscovery == null) return;
-
-            if (lblSpinner != null) lblSpinner.Visibility = Visibility.Collapsed;
-            if (bdDiscoveryStatusLine != null) bdDiscoveryStatusLine.Visibility = Visibility.Visible;
-            if (lblConnStatus != null)
-            {
-                lblConnStatus.Visibility = Visibility.Visible;
-                lblConnStatus.Text = detail;
-            }
-
-            if (lblDiscStatus != null)
-            {
-                lblDiscStatus.Visibility = Visibility.Collapsed;
-                lblDiscStatus.Text = status;
-            }
-
-            pnlDiscovery.Visibility = Visibility.Visible;
-            UpdateDeviceToolbarState();
-        }
-
         /// <summary>Shows discovering message inside the device card when the device list is empty.</summary>
         private void SetDeviceScanMessage(string status, string detail)
         {
             if (_rows.Count > 0)
             {
-                SetDiscovery(status, detail);
+                SetDiscovery(status, detail, isError: true);
                 return;
             }
 
@@ -182,27 +136,13 @@ namespace JalsaVia.Windows
             UpdateDeviceToolbarState();
         }
 
-        private void HideDiscoveryPanel()
-        {
-            if (pnlDiscovery != null) pnlDiscovery.Visibility = Visibility.Collapsed;
-            if (_rows.Count == 0)
-                ShowEmptyDiscoveryPanel();
-            else
-            {
-                if (bdDeviceGrid != null) bdDeviceGrid.Visibility = Visibility.Visible;
-                if (btnAddDevice != null) btnAddDevice.Visibility = Visibility.Visible;
-            }
-            UpdateDeviceToolbarState();
-        }
-
         private void StartSpinner(string text)
         {
             _spinnerText = text;
             StopSpinner();
-            _spinnerTimer.Start();
+            StartSpinner();
         }
 
-        private void StopSpinner() => _spinnerTimer.Stop();
 
         private void ResetDeviceSelection()
         {
@@ -237,7 +177,7 @@ namespace JalsaVia.Windows
 
         private async void DeviceRow_DoubleClick(object sender, MouseButtonEventArgs e)
         {
-            if ((sender as Border)?.Tag is DeviceRow { Device: { } device })
+            if (e.ClickCount == 2 && (sender as Border)?.Tag is DeviceRow { Device: { } device })
                 await OpenDeviceLogs(device);
         }
 
@@ -290,7 +230,7 @@ namespace JalsaVia.Windows
             ClosePanel();
             ResetAddDeviceForm();
             _editingRow = null;
-            if (_activeCompany != null && _rows.Count == 0)
+            if (_session != null && _rows.Count == 0)
                 _ = StartDeviceDiscoveryAsync();
         }
 
@@ -321,14 +261,14 @@ namespace JalsaVia.Windows
             else if (_editingRow?.Device != null)
             {
                 var d = _editingRow.Device;
-                if (txtAddName != null) txtAddName.Text = d.DeviceName ?? "";
-                if (txtAddIp != null) txtAddIp.Text = d.Ipaddress ?? "";
+                if (txtAddName != null) txtAddName.Text = d.Name ?? "";
+                if (txtAddIp != null) txtAddIp.Text = d.Ip ?? "";
                 if (txtAddPort != null) txtAddPort.Text = (d.Port > 0 ? d.Port : 4370).ToString();
                 if (txtAddCommKey != null) txtAddCommKey.Text = (d.CommKey ?? "0").ToString();
 
                 if (cmbAddWay != null)
                 {
-                    cmbAddWay.SelectedItem = _editingRow.WayCode ?? device_way.BIOMAX.ToString();
+                    cmbAddWay.SelectedItem = _editingRow.Device?.NormalizedWay ?? device_way.BIOMAX.ToString();
 
                     if (cmbAddWay.SelectedIndex == -1)
                     {
@@ -341,7 +281,7 @@ namespace JalsaVia.Windows
                 if (txtAddSqlDatabaseName != null)
                     txtAddSqlDatabaseName.Text = SqlDatabaseNameForEdit(d);
 
-                var creds = _credentialStore.GetCredentials(d.DeviceId);
+                var creds = DeviceCredentialStore.GetCredentials(d.Id);
                 if (txtAddUsername != null) txtAddUsername.Text = creds?.Username ?? "";
                 if (txtAddPassword != null) txtAddPassword.Password = creds?.Password ?? "";
             }
@@ -423,13 +363,13 @@ namespace JalsaVia.Windows
             var ip = txtAddIp?.Text.Trim() ?? "";
             var selectedWayObj = cmbAddWay?.SelectedItem;
             var selectedWayStr = selectedWayObj as string ?? selectedWayObj?.ToString() ?? "";
-            var way = WayOptions.FirstOrDefault(x => x.Item2 == selectedWayStr)?.Item1 ?? selectedWayStr;
+            var way = WayOptions.FirstOrDefault(x => x.Item1 == selectedWayStr)?.Item2 ?? selectedWayStr;
             var port = txtAddPort?.Text.Trim() ?? "4370";
             var commKey = txtAddCommKey?.Text.Trim() ?? "0";
             var username = txtAddUsername?.Text.Trim() ?? "";
             var password = txtAddPassword?.Password ?? "";
             var corporateId = txtAddCorporateId?.Text.Trim() ?? "";
-            var deviceId = _editingRow?.DeviceId ?? ip;
+            var deviceId = _editingRow?.Device?.Id ?? ip;
 
             bool valid = true;
 
@@ -560,8 +500,8 @@ namespace JalsaVia.Windows
         {
             var device = _editingRow?.Device; if (device == null) return;
             if (!BranchDeviceGroup(device)) { SetDeviceScanMessage("Caution", "Device group is not configured for this sub-branch."); return; }
-            if (!BranchExpectedDbName(device.BranchCompanyId)) { SetDeviceScanMessage("Caution", $"Unable to detect Company DB for CompanyId {device.BranchCompanyId}."); return; }
-            if (MessageBox.Show($"Remove [{device.DeviceName}] (IP: {device.Ipaddress}) from the device list?", "JalsaVia", MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK) return;
+            if (!BranchExpectedDbName(device.CompanyId)) { SetDeviceScanMessage("Caution", $"Unable to detect Company DB for CompanyId {device.CompanyId}."); return; }
+            if (new DeleteConfirmWindow(device.Name) { Owner = this }.ShowDialog() != true) return;
             try
             {
                 await _deviceGroupService.DeleteDeviceAsync(device);
@@ -576,13 +516,13 @@ namespace JalsaVia.Windows
                 }
                 catch (Exception ex2) { SetDeviceScanMessage("Caution", ex2.Message); return; }
             }
-            _credentialStore.RemoveCredentials(device.DeviceId); await UploadDeviceInformationAsync(); ClosePanel(); await StartDeviceDiscoveryAsync();
+            DeviceCredentialStore.RemoveCredentials(device.Id); await UploadDeviceInformationAsync(); ClosePanel(); await StartDeviceDiscoveryAsync();
         }
 
         private async Task SaveDeviceAsync(DashboardWindow.AddDeviceRequest input)
         {
             if (!BranchDeviceGroup(input)) { SetDeviceScanMessage("Caution", "Device group is not configured for this sub-branch."); return; }
-            if (!BranchExpectedDbName(_activeCompany!.CompanyId)) { SetDeviceScanMessage("Caution", $"Unable to detect Company DB for CompanyId {_activeCompany!.CompanyId}."); return; }
+            if (!BranchExpectedDbName(_session!.CompanyId)) { SetDeviceScanMessage("Caution", $"Unable to detect Company DB for CompanyId {_session!.CompanyId}."); return; }
             try
             {
                 if (input.IsEdit)
@@ -593,7 +533,7 @@ namespace JalsaVia.Windows
                 {
                     await _deviceGroupService.AddDeviceAsync(input);
                     var cred = new DeviceCredential(input.Username, input.Password);
-                    if (!cred.IsEmpty) _credentialStore.SaveCredentials(input.DeviceId, cred);
+                    if (!cred.IsEmpty) DeviceCredentialStore.SaveCredentials(input.DeviceId, cred);
                 }
             }
             catch (Exception ex)
@@ -607,7 +547,7 @@ namespace JalsaVia.Windows
                     {
                         await _deviceGroupService.AddDeviceAsync(input);
                         var cred = new DeviceCredential(input.Username, input.Password);
-                        if (!cred.IsEmpty) _credentialStore.SaveCredentials(input.DeviceId, cred);
+                        if (!cred.IsEmpty) DeviceCredentialStore.SaveCredentials(input.DeviceId, cred);
                     }
                 }
                 catch (Exception ex2) { SetDeviceScanMessage("Caution", ex2.Message); return; }
@@ -630,6 +570,21 @@ namespace JalsaVia.Windows
             public string SqlDatabaseName { get; init; } = JalsaVia.Security.SystemDatabaseDeriver.EmptySqlInput;
 
             public bool IsEdit { get; init; }
+
+            /// <summary>The device as Crew keeps it; a new one gets its id from Crew.</summary>
+            public static implicit operator Device(AddDeviceRequest request) => new Device
+            {
+                Id = request.IsEdit ? request.DeviceId : null,
+                Name = request.DeviceName,
+                Ip = request.Ipaddress,
+                Way = request.Way,
+                Port = int.TryParse(request.Port, out var port) ? port : 0,
+                CommKey = request.CommKey,
+                Username = request.Username,
+                Password = request.Password,
+                CorporateId = request.CorporateId,
+                SqlDatabaseName = string.IsNullOrWhiteSpace(request.SqlDatabaseName) ? null : request.SqlDatabaseName
+            };
         }
 
         private void ClosePanel()
@@ -644,9 +599,9 @@ namespace JalsaVia.Windows
 
         private void UpdateDeviceToolbarState()
         {
-            var hasCompany = _activeCompany != null;
+            var hasCompany = _session != null;
             var canAdd = hasCompany && !_discovering && (
-                _discoveryService.LastProbedRowCount > 0 ||
+                _discovery.LastProbedRowCount > 0 ||
                 ProbeRemainingCount > 0 ||
                 _deviceTableMissingForBranch ||
                 _rows.Count == 0);
@@ -654,7 +609,7 @@ namespace JalsaVia.Windows
                 btnAddDevice.IsEnabled = canAdd && pnlAddDevice?.Visibility != Visibility.Visible;
 
             if (cmbCompanySelector != null)
-                cmbCompanySelector.IsEnabled = !_discovering && _companyOptions.Count > 0;
+                cmbCompanySelector.IsEnabled = !_discovering && cmbCompanySelector.Items.Count > 0;
 
             if (deviceGrid != null)
                 deviceGrid.IsEnabled = hasCompany;
@@ -674,15 +629,20 @@ namespace JalsaVia.Windows
 
         private async Task BootstrapControllerFetchUsersAsync()
         {
-            if (_fetchUsersProvisioningInProgress || _activeCompany == null
-                || !fetchUsersState.Visible)
+            if (_fetchUsersProvisioningInProgress || _session == null
+                || pnlFetchUsers.Visibility != Visibility.Visible)
                 return;
 
-            if (!string.Equals(_fetchUsersTab, FetchUsersTabUntracked, StringComparison.Ordinal))
+            if (!string.Equals(_fetchUsersActiveTab, FetchUsersTabUntracked, StringComparison.Ordinal))
                 return; // only bootstrap for default untracked tab
 
-            var companyId = _activeCompany.CompanyId.ToString();
-            var machine = JalsaVia.Services.FetchUsersCacheService.ReadCache(companyId);
+            var companyId = _session.CompanyId.ToString();
+            var cached = _currentFetchUsersDevice == null ? null : FetchUsersStatusStore.Get(FetchUsersStatusStore.KeyFor(_currentFetchUsersDevice));
+            var machine = cached?.Tracked.Select(u => (Row: u, Tracked: true, OperationResults: 1))
+                .Concat(cached.Exited.Select(u => (Row: u, Tracked: true, OperationResults: 0)))
+                .Concat(cached.Untracked.Select(u => (Row: u, Tracked: false, OperationResults: 1)))
+                .Select(u => new { EmpId = u.Row.BiometricDeviceId, EmpName = u.Row.Name, Mobile = (string?)null, Role = (string?)null, u.Tracked, u.OperationResults })
+                .ToList();
 
             // Load cache into memory, split by Tracked flag
             var untracked = new List<FetchedUserRow>();
@@ -695,8 +655,8 @@ namespace JalsaVia.Windows
                 {
                     var row = new FetchedUserRow
                     {
-                        EmpId = u.EmpId ?? "",
-                        EmpName = u.EmpName ?? "",
+                        BiometricDeviceId = u.EmpId ?? "",
+                        Name = u.EmpName ?? "",
                         Mobile = u.Mobile ?? "",
                         Role = u.Role ?? "",
                         Tracked = u.Tracked,
@@ -712,7 +672,7 @@ namespace JalsaVia.Windows
             _untrackedCachedRows = untracked;
             _trackedFetchedRows = tracked;
             _exitedFetchedRows = exited;
-            BindFetchUsersGrid(_fetchUsersTab == FetchUsersTabTracked ? _trackedFetchedRows : _untrackedCachedRows);
+            BindFetchUsersGrid(_fetchUsersActiveTab == FetchUsersTabTracked ? _trackedFetchedRows : _untrackedCachedRows);
 
             try
             {
@@ -726,7 +686,7 @@ namespace JalsaVia.Windows
                 _untrackedCachedRows = utUsers;
                 _trackedFetchedRows = trUsers;
                 _exitedFetchedRows = exUsers;
-                BindFetchUsersGrid(_fetchUsersTab == FetchUsersTabTracked ? _trackedFetchedRows : _untrackedCachedRows);
+                BindFetchUsersGrid(_fetchUsersActiveTab == FetchUsersTabTracked ? _trackedFetchedRows : _untrackedCachedRows);
             }
             catch (Exception ex)
             {
@@ -735,9 +695,9 @@ namespace JalsaVia.Windows
         }
         private async void BtnViewLogs_Click(object sender, RoutedEventArgs e)
         {
-            if (_activeCompany == null)
+            if (_session == null)
             {
-                await LoadCompaniesAsync();
+                await InitializeCompanySelectorAsync();
                 return;
             }
 

@@ -542,6 +542,14 @@ public class FetchedUserRow : INotifyPropertyChanged
 
 	public string LastPunchDisplay { get; set; }
 
+	public string Mobile { get; set; }
+
+	public string Role { get; set; }
+
+	public bool Tracked { get; set; }
+
+	public int OperationResults { get; set; }
+
 	public bool CanSelect { get; set; }
 
 	public bool IsSelected

@@ -155,7 +155,7 @@ namespace JalsaVia.Windows
         {
             try
             {
-                Process.Start(new ProcessStartInfo("https://portal.example") { UseShellExecute = true });
+                Process.Start(new ProcessStartInfo(_config.PortalUrl) { UseShellExecute = true });
             }
             catch (Exception ex)
             {
@@ -206,13 +206,13 @@ namespace JalsaVia.Windows
         {
             // Only close when clicking the transparent overlay background itself, not
             // bubbled clicks from the dialog's own buttons.
-            if (ReferenceEquals(sender, userDropdown))
+            if (ReferenceEquals(e.OriginalSource, userDropdown))
                 userDropdown.Visibility = Visibility.Collapsed;
         }
 
         private void UserMenuDropdown_Click(object sender, MouseButtonEventArgs e)
         {
-            if (ReferenceEquals(sender, userMenuDropdown))
+            if (ReferenceEquals(e.OriginalSource, userMenuDropdown))
                 userMenuDropdown.Visibility = Visibility.Collapsed;
         }
 

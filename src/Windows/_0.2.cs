@@ -72,7 +72,7 @@ namespace JalsaVia.Windows
             DoLogout();
         }
 
-        private async Task LoadDevicesAsync(bool force = false, bool allowDiscovery = true)
+        private async Task LoadDevicesAsync(bool force = false, bool allowDiscovery = true, bool refreshStatus = true)
         {
             if (_loadingDevices)
             {
@@ -104,7 +104,7 @@ namespace JalsaVia.Windows
                 var devices = await _api.GetDevicesAsync(_session.CompanyId);
                 if (IsDisposed()) return;
 
-                await ApplyApiDevicesAsync(devices, allowDiscoveryFromLoad);
+                await ApplyApiDevicesAsync(devices, allowDiscoveryFromLoad, refreshStatus);
                 if (allowDiscoveryFromLoad && !_discoveryScanRun && _devices.Length == 0)
                     StartDiscovery(resetCurrentScan: _rows.Count == 0);
             }
@@ -141,10 +141,11 @@ namespace JalsaVia.Windows
             }
         }
 
-        private async Task ApplyApiDevicesAsync(Device[] devices, bool showDiscoveryWhenEmpty = true)
+        private async Task ApplyApiDevicesAsync(Device[] devices, bool showDiscoveryWhenEmpty = true, bool refreshStatus = true)
         {
             _devices = DeduplicateDevices(devices ?? new JalsaVia.Models.Device[0]);
-            UpdateDeviceReachability(await ProbeConfiguredDeviceReachabilityAsync(_devices));
+            if (refreshStatus)
+                UpdateDeviceReachability(await ProbeConfiguredDeviceReachabilityAsync(_devices));
             RemoveDiscoveredAlreadyConfigured();
             RebuildRows();
             if (_rows.Count > 0)
@@ -360,9 +361,6 @@ namespace JalsaVia.Windows
         private void StartDiscovery(bool resetCurrentScan = false)
         {
             if (_discovering) return;
-            _discoveryCts?.Cancel();
-            _discoveryCts = new CancellationTokenSource();
-            _discovering = true;
             _discoveryScanRun = true;
             if (resetCurrentScan)
             {
@@ -375,9 +373,8 @@ namespace JalsaVia.Windows
                 // Start spinner so it's visibly animated
                 StartSpinner();
             }
+            _ = StartDeviceDiscoveryAsync();
             ApplyDeviceDiscoveryLayout();
-            var token = _discoveryCts.Token;
-            Task.Run(async () => await NetworkDiscoveryService.ScanAsync(OnDiscoveredDevice, token), token);
         }
 
         private void StopDiscovery()
@@ -514,7 +511,9 @@ namespace JalsaVia.Windows
             bdDiscoveryStatusLine.Background = isError ? (Brush)FindResource("ErrorTextBrush") : new SolidColorBrush(Color.FromRgb(34, 197, 94));
             bdDiscoveryStatusLine.Visibility = Visibility.Visible;
             pnlDiscovery.Background = Brushes.White;
+            if (pnlDevices != null) pnlDevices.Visibility = Visibility.Visible;
             ApplyDeviceDiscoveryLayout();
+            UpdateDeviceToolbarState();
         }
 
         private void HideDiscoveryPanel()
@@ -527,6 +526,7 @@ namespace JalsaVia.Windows
             pnlDiscovery.Visibility = Visibility.Collapsed;
             StopSpinner();
             ApplyDeviceDiscoveryLayout();
+            UpdateDeviceToolbarState();
         }
 
         private void ApplyDeviceDiscoveryLayout()

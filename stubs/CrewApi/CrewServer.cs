@@ -119,6 +119,40 @@ public sealed class CrewServer : IAsyncDisposable
         app.MapGet("/api/devices", (HttpContext http) => Authorized(http, _ =>
             Json(200, Devices(int.Parse(http.Request.Query["companyId"])))));
 
+        app.MapPost("/api/devices", async (HttpContext http) =>
+        {
+            var device = await ReadAsync(http);
+            return Authorized(http, _ =>
+            {
+                var list = Devices(int.Parse(http.Request.Query["companyId"]));
+                if ((string)device["deviceId"] is not { Length: > 0 } id || list.Any(d => (string)d["deviceId"] == id))
+                    device["deviceId"] = (list.Select(d => int.TryParse((string)d["deviceId"], out var n) ? n : 0).DefaultIfEmpty(100).Max() + 1).ToString();
+                list.Add(device);
+                return Json(200, device);
+            });
+        });
+
+        app.MapPut("/api/devices/{id}", async (HttpContext http, string id) =>
+        {
+            var device = await ReadAsync(http);
+            return Authorized(http, _ =>
+            {
+                var list = Devices(int.Parse(http.Request.Query["companyId"]));
+                var existing = (JObject)list.FirstOrDefault(d => (string)d["deviceId"] == id);
+                if (existing == null) return Json(404, new { message = "Device not found." });
+                existing.Merge(device);
+                return Json(200, existing);
+            });
+        });
+
+        app.MapDelete("/api/devices/{id}", (HttpContext http, string id) => Authorized(http, _ =>
+        {
+            var device = Devices(int.Parse(http.Request.Query["companyId"])).FirstOrDefault(d => (string)d["deviceId"] == id);
+            if (device == null) return Json(404, new { message = "Device not found." });
+            device.Remove();
+            return Json(200, new { ok = true });
+        }));
+
         app.MapPost("/api/devices/{id}/resync-ack", (HttpContext http, string id) => Authorized(http, _ =>
         {
             var device = Devices(int.Parse(http.Request.Query["companyId"])).FirstOrDefault(d => (string)d["deviceId"] == id);
