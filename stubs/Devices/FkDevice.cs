@@ -24,20 +24,25 @@ public sealed class FkDevice : IDisposable
     {
         _punches = punches.OrderBy(p => p.Time).ToList();
         _cpVta = cpVta;
-        _listener = new TcpListener(IPAddress.Parse(host), port);
-        _listener.Start();
-        _ = AcceptLoopAsync();
+        _listener = Listen(host, port, Serve);
     }
 
-    private async Task AcceptLoopAsync()
+    /// <summary>A listener on host:port that serves each connection on its own task.</summary>
+    internal static TcpListener Listen(string host, int port, Action<TcpClient> serve)
     {
-        while (true)
+        var listener = new TcpListener(IPAddress.Parse(host), port);
+        listener.Start();
+        _ = Task.Run(async () =>
         {
-            TcpClient client;
-            try { client = await _listener.AcceptTcpClientAsync(); }
-            catch { return; }
-            _ = Task.Run(() => Serve(client));
-        }
+            while (true)
+            {
+                TcpClient client;
+                try { client = await listener.AcceptTcpClientAsync(); }
+                catch { return; }
+                _ = Task.Run(() => serve(client));
+            }
+        });
+        return listener;
     }
 
     private void Serve(TcpClient client)

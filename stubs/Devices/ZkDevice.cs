@@ -25,20 +25,7 @@ public sealed class ZkDevice : IDisposable
     {
         SerialNumber = serialNumber;
         CommKey = commKey;
-        _listener = new TcpListener(IPAddress.Parse(host), port);
-        _listener.Start();
-        _ = AcceptLoopAsync();
-    }
-
-    private async Task AcceptLoopAsync()
-    {
-        while (true)
-        {
-            TcpClient client;
-            try { client = await _listener.AcceptTcpClientAsync(); }
-            catch { return; }
-            _ = Task.Run(() => Serve(client));
-        }
+        _listener = FkDevice.Listen(host, port, Serve);
     }
 
     private void Serve(TcpClient client)
