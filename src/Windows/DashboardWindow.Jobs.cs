@@ -312,6 +312,16 @@ namespace JalsaVia.Windows
 
         // ── Add / edit form ─────────────────────────────────────────────────
 
+        private void BtnRowEditDevice_Click(object sender, RoutedEventArgs e)
+        {
+            e.Handled = true;
+            if ((sender as Button)?.Tag is not DeviceRow { Device: not null } row)
+                return;
+            ResetDeviceSelection();
+            _editingRow = row;
+            ShowAddDevicePanel("Edit Device", isNew: false);
+        }
+
         /// <summary>Shows the fields of the chosen manufacturer and its default port.</summary>
         private void ApplyAddManufacturerFields()
         {
