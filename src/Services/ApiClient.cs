@@ -311,7 +311,7 @@ namespace JalsaVia.Services
                     throw new ApiException(401, AuthFailurePolicy.SuspendedMessage, AuthBlockedCode);
                 }
 
-                if (decision == AuthGateDecision.Probe || _gate.IsOpen)
+                if (decision == AuthGateDecision.Probe)
                 {
                     _gate.RecordSuccess();
                     AuthBlockedCode = null;
