@@ -290,7 +290,7 @@ namespace JalsaVia.Services
         {
             var decision = _gate.TryAcquire();
             if (decision == AuthGateDecision.Blocked)
-                throw new ApiException(401, AuthFailurePolicy.SuspendedMessage, AuthBlockedCode);
+                throw new ApiException(401, AuthFailurePolicy.SuspendedMessage);
 
             try
             {
@@ -308,7 +308,7 @@ namespace JalsaVia.Services
                 if (status == 401)
                 {
                     OnAuthRejected((string)body?["code"], (string)body?["message"], refreshStatus);
-                    throw new ApiException(401, AuthFailurePolicy.SuspendedMessage, AuthBlockedCode);
+                    throw new ApiException(401, AuthFailurePolicy.SuspendedMessage);
                 }
 
                 if (decision == AuthGateDecision.Probe)
@@ -333,7 +333,7 @@ namespace JalsaVia.Services
             string code = (string)body?["code"];
             if (AuthFailurePolicy.IsBillingCode(code))
                 IsSubscriptionExpired = true;
-            return new ApiException(status, (string)body?["message"] ?? fallback, code);
+            return new ApiException(status, (string)body?["message"] ?? fallback);
         }
 
         private void OnAuthRejected(string code, string message, int? refreshStatus)

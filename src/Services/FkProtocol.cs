@@ -28,13 +28,13 @@ namespace JalsaVia.Services
     /// </summary>
     public static class FkProtocol
     {
-        public const byte CmdPing = 0x01;
-        public const byte CmdRecordCount = 0x02;
-        public const byte CmdRecordBlock = 0x03;
-        public const byte CodeAccepted = 0x00;
-        public const int HeaderSize = 10;
-        public const int BlockSize = 1024;
-        public const int RecordSize = 12;
+        private const byte CmdPing = 0x01;
+        private const byte CmdRecordCount = 0x02;
+        private const byte CmdRecordBlock = 0x03;
+        private const byte CodeAccepted = 0x00;
+        private const int HeaderSize = 10;
+        private const int BlockSize = 1024;
+        private const int RecordSize = 12;
         private static readonly DateTime Epoch = new DateTime(2000, 1, 1);
 
         public static byte[] PingPayload() => Payload(CmdPing, 0, 0);

@@ -24,11 +24,11 @@ namespace JalsaVia.Services
     /// </summary>
     public sealed class ZkClient : IDisposable
     {
-        public const ushort CmdConnect = 1000, CmdExit = 1001, CmdAuth = 1102;
-        public const ushort CmdAckOk = 2000, CmdAckUnauth = 2005;
-        public const ushort CmdOptionsRrq = 11, CmdUserTempRrq = 9, CmdAttLogRrq = 13;
-        public const ushort CmdPrepareData = 1500, CmdData = 1501;
-        public const int UserRecordSize = 72, AttendanceRecordSize = 40;
+        private const ushort CmdConnect = 1000, CmdExit = 1001, CmdAuth = 1102;
+        private const ushort CmdAckOk = 2000, CmdAckUnauth = 2005;
+        private const ushort CmdOptionsRrq = 11, CmdUserTempRrq = 9, CmdAttLogRrq = 13;
+        private const ushort CmdPrepareData = 1500, CmdData = 1501;
+        private const int UserRecordSize = 72, AttendanceRecordSize = 40;
 
         private readonly TcpClient _tcp;
         private readonly NetworkStream _stream;
@@ -120,7 +120,7 @@ namespace JalsaVia.Services
         }
 
         /// <summary>Seconds since 2000 counted in 31-day months, as the device stores them.</summary>
-        public static DateTime? DecodeTime(uint t)
+        private static DateTime? DecodeTime(uint t)
         {
             int second = (int)(t % 60); t /= 60;
             int minute = (int)(t % 60); t /= 60;
@@ -133,7 +133,7 @@ namespace JalsaVia.Services
         }
 
         /// <summary>The comm key as CMD_AUTH carries it: bit-reversed, plus the session id, scrambled with "ZKSO".</summary>
-        public static byte[] MakeCommKey(int key, ushort session)
+        private static byte[] MakeCommKey(int key, ushort session)
         {
             uint k = 0;
             for (int i = 0; i < 32; i++)
@@ -194,7 +194,7 @@ namespace JalsaVia.Services
             return buffer;
         }
 
-        public static byte[] BuildPacket(ushort command, ushort session, ushort replyId, byte[] data)
+        private static byte[] BuildPacket(ushort command, ushort session, ushort replyId, byte[] data)
         {
             var body = new byte[8 + data.Length];
             BitConverter.GetBytes(command).CopyTo(body, 0);
