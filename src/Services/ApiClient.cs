@@ -294,12 +294,13 @@ namespace JalsaVia.Services
 
             try
             {
+                string sentToken = _token;
                 var (status, body) = await SendRawAsync(method, url, payload, ct, true, tenantId);
                 int? refreshStatus = null;
                 if (status == 401)
                 {
                     JToken refusal;
-                    (refreshStatus, refusal) = await RefreshTokenAsync(_token, ct);
+                    (refreshStatus, refusal) = await RefreshTokenAsync(sentToken, ct);
                     if (refreshStatus == null)
                         (status, body) = await SendRawAsync(method, url, payload, ct, true, tenantId);
                     else
