@@ -173,6 +173,7 @@ namespace JalsaVia
             // as "no devices".
             DeviceCacheStore.Init(appDataDir);
             RemoteLogShipper.Init(appDataDir);
+            DashboardSettingsStore.Init(appDataDir);
 
             var exeDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? ".";
             var configPath = Path.Combine(exeDir, "Resources", "config.json");

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -15,6 +16,7 @@ using System.Windows.Threading;
 using JalsaVia.Models;
 using JalsaVia.Security;
 using JalsaVia.Services;
+using Newtonsoft.Json;
 using static JalsaVia.Services.DeviceErrorMessages;
 
 namespace JalsaVia.Windows
@@ -69,6 +71,60 @@ namespace JalsaVia.Windows
         public string? FetchUsersGridSortOrder { get; set; }
     }
 
+    /// <summary>The dashboard's settings (dashboard_settings.json in the app-data folder).</summary>
+    public static class DashboardSettingsStore
+    {
+        private static readonly object Lock = new object();
+        private static string? _path;
+        private static DashboardSettings? _cache;
+
+        public static void Init(string appDataDir)
+        {
+            lock (Lock)
+            {
+                _path = Path.Combine(appDataDir, "dashboard_settings.json");
+                _cache = null;
+            }
+        }
+
+        public static DashboardSettings Load()
+        {
+            lock (Lock)
+            {
+                if (_cache != null) return _cache;
+                try
+                {
+                    if (_path != null && File.Exists(_path))
+                        _cache = JsonConvert.DeserializeObject<DashboardSettings>(File.ReadAllText(_path));
+                }
+                catch (Exception ex)
+                {
+                    Logger.Log("[DashboardSettings] Load failed: " + ex.Message);
+                    CorruptFile.SetAside(_path!);
+                }
+                return _cache ??= new DashboardSettings();
+            }
+        }
+
+        public static void Save(DashboardSettings? settings)
+        {
+            if (settings == null) return;
+            lock (Lock)
+            {
+                _cache = settings;
+                if (_path == null) return;
+                try
+                {
+                    AtomicFileWrite.WriteAllText(_path, JsonConvert.SerializeObject(settings, Formatting.Indented));
+                }
+                catch (Exception ex)
+                {
+                    Logger.Log("[DashboardSettings] Save failed: " + ex.Message);
+                }
+            }
+        }
+    }
+
     /// <summary>A fetch-users grid whose sort can be set from saved entries.</summary>
     public class FetchUsersGridSort
     {
@@ -81,9 +137,15 @@ namespace JalsaVia.Windows
             set
             {
                 _grid.Items.SortDescriptions.Clear();
+                foreach (var column in _grid.Columns)
+                    column.SortDirection = null;
                 foreach (var s in value.OrderBy(s => s.Priority))
-                    _grid.Items.SortDescriptions.Add(new SortDescription(s.SortKey,
-                        s.Dir == MgmtColumnSortDir.Desc ? ListSortDirection.Descending : ListSortDirection.Ascending));
+                {
+                    var dir = s.Dir == MgmtColumnSortDir.Desc ? ListSortDirection.Descending : ListSortDirection.Ascending;
+                    _grid.Items.SortDescriptions.Add(new SortDescription(s.SortKey, dir));
+                    foreach (var column in _grid.Columns.Where(c => c.SortMemberPath == s.SortKey))
+                        column.SortDirection = dir;
+                }
             }
         }
     }
@@ -404,6 +466,7 @@ namespace JalsaVia.Windows
             lblFetchUsersTitle.Text = "Users on " + device.DisplayName;
             pnlFetchUsers.Visibility = Visibility.Visible;
             ShowFetchUsersSnapshot(device);
+            RestoreFetchUsersGridSortIfAny();
             try
             {
                 await _sync.SyncDeviceNowAsync(_session, device);
@@ -614,6 +677,39 @@ namespace JalsaVia.Windows
             columns.ToList().IndexOf(column);
 
         private static string FetchUsersCanonicalizeColumnHeader(string gridKey, string header) => $"{gridKey}.{header}";
+
+        // DataGrid.Sorting fires before the columns' SortDirection changes: the sort is read once it is in place.
+        private void DeviceGrid_Sorting(object sender, DataGridSortingEventArgs e) =>
+            Dispatcher.InvokeAsync(() =>
+            {
+                DeviceGrid_ColumnSorted(sender, e);
+                DashboardSettingsStore.Save(_settings);
+            });
+
+        private void FetchUsersGrid_Sorting(object sender, DataGridSortingEventArgs e) =>
+            Dispatcher.InvokeAsync(() =>
+            {
+                var columns = ((DataGrid)sender).Columns.OrderBy(c => c.DisplayIndex).ToList();
+                ApplySortEntriesStateForFetchUsersGrid(_fetchUsersActiveTab,
+                    columns.Select(c => (c.Header ?? "").ToString() ?? "").ToList(),
+                    (i, _) => columns[i].SortDirection switch
+                    {
+                        ListSortDirection.Ascending => MgmtColumnSortDir.Asc,
+                        ListSortDirection.Descending => MgmtColumnSortDir.Desc,
+                        _ => MgmtColumnSortDir.None
+                    },
+                    (i, _) => columns[i].SortMemberPath);
+                DashboardSettingsStore.Save(_settings);
+            });
+
+        private void FetchUsersTabs_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            // The grids' own selection changes bubble up here too.
+            if (e.OriginalSource != sender || ((TabControl)sender).SelectedItem is not TabItem { Tag: string tab })
+                return;
+            _fetchUsersActiveTab = tab;
+            RestoreFetchUsersGridSortIfAny();
+        }
 
         private FetchUsersGridSort? FetchUsersActiveGrid() =>
             new FetchUsersGridSort(_fetchUsersActiveTab == FetchUsersTabTracked ? gridFetchUsersTracked

@@ -105,6 +105,8 @@ namespace JalsaVia.Windows
             App.ApplyWindowIcon(this);
             LoadHeaderLogo();
             deviceGrid.ItemsSource = _rows;
+            _settings = DashboardSettingsStore.Load();
+            RestoreDeviceGridSortIfAny();
             cmbAddWay.SelectionChanged += (s, e) => ApplyAddManufacturerFields();
             lblUserAvatar.Text = GetInitials(!string.IsNullOrWhiteSpace(session.Name) ? session.Name : session.Username);
             _fetchUsersUntrackedRows.CollectionChanged += (s, e) =>
