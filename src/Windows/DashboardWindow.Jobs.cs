@@ -106,9 +106,8 @@ namespace JalsaVia.Windows
             }
         }
 
-        public static void Save(DashboardSettings? settings)
+        public static void Save(DashboardSettings settings)
         {
-            if (settings == null) return;
             lock (Lock)
             {
                 _cache = settings;
@@ -683,7 +682,7 @@ namespace JalsaVia.Windows
             Dispatcher.InvokeAsync(() =>
             {
                 DeviceGrid_ColumnSorted(sender, e);
-                DashboardSettingsStore.Save(_settings);
+                DashboardSettingsStore.Save(_settings!);
             });
 
         private void FetchUsersGrid_Sorting(object sender, DataGridSortingEventArgs e) =>
@@ -699,7 +698,7 @@ namespace JalsaVia.Windows
                         _ => MgmtColumnSortDir.None
                     },
                     (i, _) => columns[i].SortMemberPath);
-                DashboardSettingsStore.Save(_settings);
+                DashboardSettingsStore.Save(_settings!);
             });
 
         private void FetchUsersTabs_SelectionChanged(object sender, SelectionChangedEventArgs e)
