@@ -89,11 +89,14 @@ namespace JalsaVia.Services
             int usedBytes = total * 12;
             var buffer = new byte[blockCount * 1024];
 
+            ushort countInRequest = (ushort)total;
             byte[] newestReply = Request(FkProtocol.RecordBlockPayload(
-                (ushort)total, 0), 1038);
+                countInRequest, 0), 1038);
             if (!FkProtocol.IsAccepted(newestReply))
             {
-                // Retry without the record count when the device refuses the request.
+                // Retry without the record count when the device refuses the request,
+                // and leave it out of the later block requests too.
+                countInRequest = 0;
                 newestReply = Request(FkProtocol.RecordBlockPayload(0, 0), 1038);
             }
             if (blockCount == 1)
@@ -107,7 +110,7 @@ namespace JalsaVia.Services
             for (int block = blockCount - 1; block >= 1; block--)
             {
                 byte[] response = Request(
-                    FkProtocol.RecordBlockPayload((ushort)total, (ushort)block),
+                    FkProtocol.RecordBlockPayload(countInRequest, (ushort)block),
                     1038);
                 if (block == blockCount - 1)
                     NewestBlockReply = response;

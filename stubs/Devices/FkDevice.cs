@@ -1,7 +1,8 @@
 // Stand-in for a CP PLUS / REALTIME biometric device (FK protocol over TCP, see
 // src/Services/FkProtocol.cs): serves the attendance records it is given, in either
 // record layout, and refuses what a device refuses (attendance requests while its
-// Net Pwd is set, blocks past the end, unknown commands).
+// Net Pwd is set, blocks past the end, unknown commands, and on firmware that does,
+// block requests carrying the record count).
 using System.Net;
 using System.Net.Sockets;
 
@@ -17,6 +18,9 @@ public sealed class FkDevice : IDisposable
 
     /// <summary>When set, the device refuses attendance requests, as one with a Net Pwd does.</summary>
     public bool NetPasswordSet { get; set; }
+
+    /// <summary>When set, the device refuses block requests that carry the record count.</summary>
+    public bool RefusesCountInBlockRequests { get; set; }
 
     public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
 
@@ -77,7 +81,9 @@ public sealed class FkDevice : IDisposable
             case 0x02:
                 return NetPasswordSet ? Header(request, command, 0x01, 0) : Header(request, command, 0x00, (uint)_punches.Count);
             case 0x03:
-                if (NetPasswordSet || block >= blocks) return Header(request, command, 0x01, 0);
+                bool carriesCount = (request[6] | request[7]) != 0;
+                if (NetPasswordSet || block >= blocks || (RefusesCountInBlockRequests && carriesCount))
+                    return Header(request, command, 0x01, 0);
                 var reply = new byte[10 + 1024 + 4];
                 Buffer.BlockCopy(Header(request, command, 0x00, 1024), 0, reply, 0, 10);
                 Buffer.BlockCopy(area, block * 1024, reply, 10, 1024);

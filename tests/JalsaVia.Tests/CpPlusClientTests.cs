@@ -47,6 +47,16 @@ public class CpPlusClientTests
     }
 
     [Fact]
+    public void DeviceRefusingTheCountInBlockRequestsIsReadInFull()
+    {
+        var punches = Punches(200, new DateTime(2026, 11, 1));
+        using var device = new FkDevice(punches, cpVta: false) { RefusesCountInBlockRequests = true };
+        using var client = CpPlusClient.Connect("127.0.0.1", device.Port, Timeout);
+
+        Assert.Equal(punches.Select(p => p.Time), client.ReadRecordsSince(null).Select(r => r.Timestamp));
+    }
+
+    [Fact]
     public void RefusedAttendanceRequestIsReported()
     {
         using var device = new FkDevice(Punches(3, new DateTime(2026, 12, 1)), cpVta: false) { NetPasswordSet = true };
