@@ -236,8 +236,9 @@ namespace JalsaVia.Services
             };
         }
 
-        public Task AddDeviceAsync(int companyId, Device device) =>
-            SendAsync(HttpMethod.Post, _config.DevicesUrl + "?companyId=" + companyId, device, default);
+        /// <summary>Adds the device; Crew answers with it as kept, under the id Crew gave it.</summary>
+        public async Task<Device> AddDeviceAsync(int companyId, Device device) =>
+            (await SendAsync(HttpMethod.Post, _config.DevicesUrl + "?companyId=" + companyId, device, default))?.ToObject<Device>();
 
         public Task UpdateDeviceAsync(int companyId, Device device) =>
             SendAsync(HttpMethod.Put, _config.DevicesUrl + $"/{device.Id}?companyId={companyId}", device, default);

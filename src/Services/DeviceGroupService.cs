@@ -19,7 +19,7 @@ namespace JalsaVia.Services
             _session = session;
         }
 
-        public Task AddDeviceAsync(Device device) => _api.AddDeviceAsync(_session.CompanyId, device);
+        public Task<Device> AddDeviceAsync(Device device) => _api.AddDeviceAsync(_session.CompanyId, device);
 
         public Task UpdateDeviceAsync(Device device) => _api.UpdateDeviceAsync(_session.CompanyId, device);
 

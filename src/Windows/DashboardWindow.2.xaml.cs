@@ -528,12 +528,13 @@ namespace JalsaVia.Windows
                 if (input.IsEdit)
                 {
                     await _deviceGroupService.UpdateDeviceAsync(input);
+                    DeviceCredentialStore.SaveCredentials(input.DeviceId, new DeviceCredential(input.Username, input.Password));
                 }
                 else
                 {
-                    await _deviceGroupService.AddDeviceAsync(input);
+                    var added = await _deviceGroupService.AddDeviceAsync(input);
                     var cred = new DeviceCredential(input.Username, input.Password);
-                    if (!cred.IsEmpty) DeviceCredentialStore.SaveCredentials(input.DeviceId, cred);
+                    if (!cred.IsEmpty) DeviceCredentialStore.SaveCredentials(added?.Id, cred);
                 }
             }
             catch (Exception ex)
@@ -542,12 +543,16 @@ namespace JalsaVia.Windows
                 try
                 {
                     await _deviceGroupService.EnsureTableAsync();
-                    if (input.IsEdit) await _deviceGroupService.UpdateDeviceAsync(input);
+                    if (input.IsEdit)
+                    {
+                        await _deviceGroupService.UpdateDeviceAsync(input);
+                        DeviceCredentialStore.SaveCredentials(input.DeviceId, new DeviceCredential(input.Username, input.Password));
+                    }
                     else
                     {
-                        await _deviceGroupService.AddDeviceAsync(input);
+                        var added = await _deviceGroupService.AddDeviceAsync(input);
                         var cred = new DeviceCredential(input.Username, input.Password);
-                        if (!cred.IsEmpty) DeviceCredentialStore.SaveCredentials(input.DeviceId, cred);
+                        if (!cred.IsEmpty) DeviceCredentialStore.SaveCredentials(added?.Id, cred);
                     }
                 }
                 catch (Exception ex2) { SetDeviceScanMessage("Caution", ex2.Message); return; }
