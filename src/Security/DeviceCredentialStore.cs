@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using Newtonsoft.Json;
 
 namespace JalsaVia.Security
@@ -20,7 +23,10 @@ namespace JalsaVia.Security
         public bool IsEmpty => string.IsNullOrWhiteSpace(Username) && string.IsNullOrEmpty(Password);
     }
 
-    /// <summary>Per-device username and password entered on this PC (device_credentials.json).</summary>
+    /// <summary>
+    /// Per-device username and password entered on this PC (device_credentials.json),
+    /// the password encrypted for the signed-in Windows user (DPAPI).
+    /// </summary>
     public static class DeviceCredentialStore
     {
         private static readonly object Lock = new object();
@@ -75,12 +81,16 @@ namespace JalsaVia.Security
                 {
                     var saved = JsonConvert.DeserializeObject<Dictionary<string, DeviceCredential>>(File.ReadAllText(_path));
                     foreach (var pair in saved ?? new Dictionary<string, DeviceCredential>())
-                        _cache[pair.Key] = pair.Value;
+                        _cache[pair.Key] = new DeviceCredential(pair.Value.Username, Unprotect(pair.Value.Password));
                 }
             }
             catch (Exception ex)
             {
+                // Set aside, not written over; while it cannot be moved (locked), the next call reads it again.
                 Logger.Log("[DeviceCredentials] Load failed: " + ex.Message);
+                Services.CorruptFile.SetAside(_path);
+                _cache = null;
+                return new Dictionary<string, DeviceCredential>(StringComparer.OrdinalIgnoreCase);
             }
             return _cache;
         }
@@ -90,12 +100,19 @@ namespace JalsaVia.Security
             if (_path == null) return;
             try
             {
-                AtomicFileWrite.WriteAllText(_path, JsonConvert.SerializeObject(all, Formatting.Indented));
+                var stored = all.ToDictionary(p => p.Key, p => new DeviceCredential(p.Value.Username, Protect(p.Value.Password)));
+                AtomicFileWrite.WriteAllText(_path, JsonConvert.SerializeObject(stored, Formatting.Indented));
             }
             catch (Exception ex)
             {
                 Logger.Log("[DeviceCredentials] Save failed: " + ex.Message);
             }
         }
+
+        private static string Protect(string password) => string.IsNullOrEmpty(password) ? password
+            : Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(password), null, DataProtectionScope.CurrentUser));
+
+        private static string Unprotect(string stored) => string.IsNullOrEmpty(stored) ? stored
+            : Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(stored), null, DataProtectionScope.CurrentUser));
     }
 }

@@ -1,4 +1,5 @@
 using JalsaVia.Models;
+using JalsaVia.Security;
 using JalsaVia.Services;
 using JalsaVia.Stubs.Devices;
 using Xunit;
@@ -14,14 +15,28 @@ public class DashboardServicesTests
         await using var crew = await CrewFixture.SignedInAsync();
         var service = new DeviceGroupService(crew.Api, crew.Session);
 
-        await service.AddDeviceAsync(new Device { Name = "Canteen", Ip = "127.0.0.5", Port = 4370, Way = "ESSL" });
+        var created = await service.AddDeviceAsync(new Device { Name = "Canteen", Ip = "127.0.0.5", Port = 4370, Way = "ESSL" });
         var added = (await crew.Api.GetDevicesAsync(10)).Single(d => d.Name == "Canteen");
         Assert.True(int.TryParse(added.Id, out _));
+        Assert.Equal(added.Id, created.Id);
 
         await service.DeleteDeviceAsync(added);
 
         Assert.DoesNotContain(await crew.Api.GetDevicesAsync(10), d => d.Id == added.Id);
         Assert.True(LocallyDeletedDeviceStore.IsLocallyDeleted(added.Id));
+    }
+
+    [Fact]
+    public void UnreadableCredentialsFileIsSetAsideNotWrittenOver()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(Path.Combine(dir, "device_credentials.json"), "{ \"101\": { \"Username\": \"admin\", ");
+        DeviceCredentialStore.Init(dir);
+
+        DeviceCredentialStore.SaveCredentials("102", new DeviceCredential("operator", "secret"));
+
+        var aside = Assert.Single(Directory.GetFiles(dir, "device_credentials.json.corrupt-*"));
+        Assert.Contains("\"101\"", File.ReadAllText(aside));
     }
 
     [Fact]
