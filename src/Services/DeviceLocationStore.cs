@@ -94,6 +94,7 @@ namespace JalsaVia.Services
                 if (!entry.State.EverReached && entry.State.ConsecutiveUnreachable == 0) return;
 
                 entry.State.EverReached = false;
+                entry.State.ConsecutiveUnreachable = 0;
                 Logger.Log($"[Location] {device.DisplayName} ({device.Ip}): earlier reads came from a " +
                            "different device at a substituted IP - history cleared.");
                 SaveUnsafe(store);

@@ -51,8 +51,10 @@ namespace JalsaVia.Services
                 var json = File.ReadAllText(StorePath);
                 return JsonConvert.DeserializeObject<Store>(json) ?? new Store();
             }
-            catch
+            catch (Exception ex)
             {
+                Logger.Log("[ETimeOfficeMaxRecordStore] Load failed: " + ex.Message);
+                CorruptFile.SetAside(StorePath);
                 return new Store();
             }
         }

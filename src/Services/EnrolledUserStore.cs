@@ -70,7 +70,8 @@ namespace JalsaVia.Services
             catch (Exception ex)
             {
                 Logger.Log($"[EnrolledUserStore] Load failed (starting empty): {ex.Message}");
-                return _cache = new Store();
+                CorruptFile.SetAside(StorePath);
+                return new Store();
             }
         }
     }

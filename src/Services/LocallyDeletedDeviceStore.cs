@@ -59,7 +59,8 @@ namespace JalsaVia.Services
             catch (Exception ex)
             {
                 Logger.Log("[LocallyDeletedDevices] Load failed: " + ex.Message);
-                _cache = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                CorruptFile.SetAside(StorePath);
+                return new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             }
             return _cache;
         }

@@ -138,12 +138,20 @@ namespace JalsaVia.Services
             if (Interlocked.Exchange(ref _applyingUpdate, 1) == 1) return;
             try
             {
-                if (!_updater.HasPendingUpdate || Status.Running || _cycleLock.CurrentCount == 0)
+                // The cycle lock is held through the install, so no cycle starts meanwhile.
+                if (!_updater.HasPendingUpdate || Status.Running || !await _cycleLock.WaitAsync(0))
                     return;
-                if (_tray?.IsAttachedWindowSafeToInterrupt() == false)
-                    return;
-                var outcome = await Task.Run(() => _updater.InstallPendingUpdate());
-                Logger.Log("[Update] Install: " + outcome);
+                try
+                {
+                    if (_tray?.IsAttachedWindowSafeToInterrupt() == false)
+                        return;
+                    var outcome = await Task.Run(() => _updater.InstallPendingUpdate());
+                    Logger.Log("[Update] Install: " + outcome);
+                }
+                finally
+                {
+                    _cycleLock.Release();
+                }
             }
             catch (Exception ex)
             {

@@ -375,7 +375,7 @@ namespace JalsaVia.Services
         private SyncFailure ResolveSyncFailure(Device device, SyncFailureStage stage, Exception ex)
         {
             string friendly;
-            if (AuthFailurePolicy.IsAuthFailure((ex as ApiException)?.StatusCode, ex.Message) || _api.IsAuthSuspended)
+            if (AuthFailurePolicy.IsAuthFailure((ex as ApiException)?.StatusCode, ex.Message) || (_api.IsAuthSuspended && stage == SyncFailureStage.ApiPush))
                 friendly = AuthFailurePolicy.QueuedWhileSuspendedReason;
             else if (ex is ApiException)
                 friendly = ex.Message;

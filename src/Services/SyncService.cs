@@ -153,7 +153,7 @@ namespace JalsaVia.Services
                             authSuspended = true;
                             break;
                         }
-                        totalFailed += queued.Punches.Length;
+                        totalFailed += FilterQueuedPunchesForRetry(queued.Punches).Length;
                         failureReasons.Add(reason);
                         if (IsNonRetriableUploadFailure(reason))
                         {

@@ -154,13 +154,16 @@ namespace JalsaVia.Services
                 return Array.Empty<byte>();
             int size = (int)BitConverter.ToUInt32(reply.Data, 0);
             using var buffer = new MemoryStream();
+            ushort last = CmdData;
             while (buffer.Length < size)
             {
                 var chunk = Receive();
-                if (chunk.Command != CmdData) break;
+                last = chunk.Command;
+                if (last != CmdData) break;
                 buffer.Write(chunk.Data, 0, chunk.Data.Length);
             }
-            Receive();
+            // The acknowledgement that ends the transfer, unless the loop already took it.
+            if (last == CmdData) Receive();
             return buffer.ToArray();
         }
 
