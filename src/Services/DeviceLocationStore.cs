@@ -147,6 +147,8 @@ namespace JalsaVia.Services
             catch (Exception ex)
             {
                 Logger.Log("[Location] Load failed: " + ex.Message);
+                CorruptFile.SetAside(StorePath);
+                return new Dictionary<string, Entry>(StringComparer.OrdinalIgnoreCase);
             }
             _cache = new Dictionary<string, Entry>(_cache ?? new Dictionary<string, Entry>(), StringComparer.OrdinalIgnoreCase);
             return _cache;

@@ -78,7 +78,8 @@ namespace JalsaVia.Services
             catch (Exception ex)
             {
                 Logger.Log("[FetchUsersStatusStore] Load failed: " + ex.Message);
-                _cache = new Dictionary<string, FetchUsersDeviceSnapshot>(StringComparer.OrdinalIgnoreCase);
+                CorruptFile.SetAside(StorePath);
+                return new Dictionary<string, FetchUsersDeviceSnapshot>(StringComparer.OrdinalIgnoreCase);
             }
             return _cache;
         }
