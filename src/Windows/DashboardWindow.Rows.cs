@@ -1,39 +1,14 @@
-using System;
 using System.ComponentModel;
-using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
-using System.Linq;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using JalsaVia.Models;
 using JalsaVia.Services;
-using ListBox = System.Windows.Controls.ListBox;
-using MessageBox = System.Windows.MessageBox;
-using Application = System.Windows.Application;
-using Button = System.Windows.Controls.Button;
-using Brush = System.Windows.Media.Brush;
-using Color = System.Windows.Media.Color;
-using Cursors = System.Windows.Input.Cursors;
-using ComboBox = System.Windows.Controls.ComboBox;
-using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
-using Point = System.Windows.Point;
-using Clipboard = System.Windows.Clipboard;
-using Keyboard = System.Windows.Input.Keyboard;
-using ModifierKeys = System.Windows.Input.ModifierKeys;
-using KeyEventArgs = System.Windows.Input.KeyEventArgs;
-using Key = System.Windows.Input.Key;
-using MouseWheelEventArgs = System.Windows.Input.MouseWheelEventArgs;
-using MouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
-using MouseButton = System.Windows.Input.MouseButton;
-using System.Windows.Input;
 
 namespace JalsaVia.Windows;
 
-public partial class DashboardWindow : Window, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
+public partial class DashboardWindow : Window
 {
 	private async void BtnSyncDevice_Click(object sender, RoutedEventArgs e)
 	{
@@ -89,9 +64,9 @@ public class LogRow
 
 	public static LogRow From(LogRecord log)
 	{
-		string text = MapStatusToText(log.Status);
-		string text2 = FormatStatusForDisplay(log.Status);
-		bool isIn = string.Equals(text, "Check-In", StringComparison.OrdinalIgnoreCase);
+		string typeText = MapStatusToText(log.Status);
+		string statusDisplay = FormatStatusForDisplay(log.Status);
+		bool isIn = string.Equals(typeText, StatusIn, StringComparison.OrdinalIgnoreCase);
 		DateTime timestamp = DateTime.MinValue;
 		if (!string.IsNullOrWhiteSpace(log.Timestamp))
 		{
@@ -109,8 +84,8 @@ public class LogRow
 			NameDisplay = FormatLogNameForDisplay(log),
 			UserIdDisplay = ((log.UserId > 0) ? log.UserId.ToString() : "-"),
 			RawStatus = log.Status,
-			TypeText = text,
-			StatusDisplay = text2,
+			TypeText = typeText,
+			StatusDisplay = statusDisplay,
 			SyncStatus = (log.SyncStatus ?? "-"),
 			TypeBg = (isIn ? InBg : OutBg),
 			TypeFg = (isIn ? InFg : OutFg)
@@ -124,36 +99,36 @@ public class LogRow
 		default:
 			if (status == 1 || status == 2 || status == 5 || status == 101)
 			{
-				return "Check-Out";
+				return StatusOut;
 			}
 			return "STATUS " + status.ToString(CultureInfo.InvariantCulture);
 		case 0:
 		case 3:
 		case 4:
-			return "Check-In";
+			return StatusIn;
 		}
 	}
 
 	internal static string FormatStatusForDisplay(int status)
 	{
-		string text = MapStatusToText(status);
-		if (string.Equals(text, "Check-In", StringComparison.OrdinalIgnoreCase))
+		string typeText = MapStatusToText(status);
+		if (string.Equals(typeText, StatusIn, StringComparison.OrdinalIgnoreCase))
 		{
 			return "IN";
 		}
-		if (string.Equals(text, "Check-Out", StringComparison.OrdinalIgnoreCase))
+		if (string.Equals(typeText, StatusOut, StringComparison.OrdinalIgnoreCase))
 		{
 			return "OUT";
 		}
-		return text;
+		return typeText;
 	}
 
 	internal static string FormatLogNameForDisplay(LogRecord? log)
 	{
-		string text = ((log != null && IsRealUserName(log.Name, log.UserId)) ? log.Name.Trim() : string.Empty);
-		if (!string.IsNullOrWhiteSpace(text))
+		string name = ((log != null && IsRealUserName(log.Name, log.UserId)) ? log.Name.Trim() : string.Empty);
+		if (!string.IsNullOrWhiteSpace(name))
 		{
-			return text;
+			return name;
 		}
 		return "-";
 	}
@@ -164,13 +139,12 @@ public class LogRow
 		{
 			return false;
 		}
-		string text = name.Trim();
-		if (!string.Equals(text, "Unknown", StringComparison.OrdinalIgnoreCase) && !string.Equals(text, "Employee " + userId.ToString(CultureInfo.InvariantCulture), StringComparison.OrdinalIgnoreCase) && !string.Equals(text, userId.ToString(CultureInfo.InvariantCulture), StringComparison.OrdinalIgnoreCase))
+		string trimmed = name.Trim();
+		if (!string.Equals(trimmed, "Unknown", StringComparison.OrdinalIgnoreCase) && !string.Equals(trimmed, "Employee " + userId.ToString(CultureInfo.InvariantCulture), StringComparison.OrdinalIgnoreCase) && !string.Equals(trimmed, userId.ToString(CultureInfo.InvariantCulture), StringComparison.OrdinalIgnoreCase))
 		{
-			long result;
-			if (!long.TryParse(text, out result) || result != userId)
+			if (!long.TryParse(trimmed, out var number) || number != userId)
 			{
-				return !BiometricAttendanceStore.IsGarbledName(text);
+				return !BiometricAttendanceStore.IsGarbledName(trimmed);
 			}
 		}
 		return false;
@@ -206,11 +180,8 @@ public class DeviceRow : INotifyPropertyChanged
 
 	private void Notify(string name)
 	{
-		this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+		PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
 	}
-
-	public DeviceRow() {
-    }
 
 	public event PropertyChangedEventHandler? PropertyChanged;
 
@@ -224,18 +195,7 @@ public class DeviceRow : INotifyPropertyChanged
 
 	public string LastSyncDisplay { get; set; }
 
-	public bool SupportsFetchUsers
-	{
-		get
-		{
-			Device? device = Device;
-			if (device != null)
-			{
-				return device.NormalizedWay == "ESSL";
-			}
-			return false;
-		}
-	}
+	public bool SupportsFetchUsers => Device?.NormalizedWay == "ESSL";
 
 	public bool ShowFetchUsers => SupportsFetchUsers;
 
@@ -354,10 +314,10 @@ public class DeviceRow : INotifyPropertyChanged
 		}
 		set
 		{
-			int num = Math.Max(0, Math.Min(100, value));
-			if (_syncProgress != num)
+			int clamped = Math.Max(0, Math.Min(100, value));
+			if (_syncProgress != clamped)
 			{
-				_syncProgress = num;
+				_syncProgress = clamped;
 				Notify("SyncProgress");
 				Notify("SyncPercentText");
 			}
@@ -416,18 +376,18 @@ public class DeviceRow : INotifyPropertyChanged
 
 	public static DeviceRow FromDevice(Device device, bool? isReachable = null, string? errorMessage = null)
 	{
-		bool flag = isReachable != false;
-		string text = (flag ? null : (string.IsNullOrWhiteSpace(errorMessage) ? "No response from device." : errorMessage));
+		bool reachable = isReachable != false;
+		string syncError = (reachable ? null : (string.IsNullOrWhiteSpace(errorMessage) ? "No response from device." : errorMessage));
 		return new DeviceRow
 		{
 			Device = device,
 			PrimaryName = BuildPrimaryName(device),
 			IpAddress = BuildIdentifier(device),
 			LastSyncDisplay = (DeviceLocationStore.IsOtherLocation(device) ? "Another location" : FormatLastSync(device.LastSyncAt)),
-			StatusText = (flag ? "Connected" : "Error"),
-			StatusBg = (flag ? SuccessBg : ErrorBg),
-			StatusFg = (flag ? SuccessFg : ErrorFg),
-			SyncError = text
+			StatusText = (reachable ? "Connected" : "Error"),
+			StatusBg = (reachable ? SuccessBg : ErrorBg),
+			StatusFg = (reachable ? SuccessFg : ErrorFg),
+			SyncError = syncError
 		};
 	}
 
@@ -451,42 +411,41 @@ public class DeviceRow : INotifyPropertyChanged
 		{
 			return "-";
 		}
-		if (!DateTime.TryParse(ts, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var result))
+		if (!DateTime.TryParse(ts, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var parsed))
 		{
 			return ts;
 		}
-		DateTime dateTime = result.ToLocalTime();
-		TimeSpan timeSpan = DateTime.Now - dateTime;
-		if (timeSpan < TimeSpan.Zero)
+		TimeSpan age = DateTime.Now - parsed.ToLocalTime();
+		if (age < TimeSpan.Zero)
 		{
-			timeSpan = TimeSpan.Zero;
+			age = TimeSpan.Zero;
 		}
-		if (timeSpan.TotalMinutes < 1.0)
+		if (age.TotalMinutes < 1.0)
 		{
 			return "Just now";
 		}
-		if (timeSpan.TotalMinutes < 60.0)
+		if (age.TotalMinutes < 60.0)
 		{
-			int num = (int)timeSpan.TotalMinutes;
-			return $"{num} minute{((num == 1) ? "" : "s")} ago";
+			int minutes = (int)age.TotalMinutes;
+			return $"{minutes} minute{((minutes == 1) ? "" : "s")} ago";
 		}
-		if (timeSpan.TotalHours < 24.0)
+		if (age.TotalHours < 24.0)
 		{
-			int num2 = (int)timeSpan.TotalHours;
-			return $"{num2} hour{((num2 == 1) ? "" : "s")} ago";
+			int hours = (int)age.TotalHours;
+			return $"{hours} hour{((hours == 1) ? "" : "s")} ago";
 		}
-		if (timeSpan.TotalDays < 30.0)
+		if (age.TotalDays < 30.0)
 		{
-			int num3 = (int)timeSpan.TotalDays;
-			return $"{num3} day{((num3 == 1) ? "" : "s")} ago";
+			int days = (int)age.TotalDays;
+			return $"{days} day{((days == 1) ? "" : "s")} ago";
 		}
-		if (timeSpan.TotalDays < 365.0)
+		if (age.TotalDays < 365.0)
 		{
-			int num4 = Math.Max(1, (int)(timeSpan.TotalDays / 30.0));
-			return $"{num4} month{((num4 == 1) ? string.Empty : "s")} ago";
+			int months = Math.Max(1, (int)(age.TotalDays / 30.0));
+			return $"{months} month{((months == 1) ? string.Empty : "s")} ago";
 		}
-		int num5 = Math.Max(1, (int)(timeSpan.TotalDays / 365.0));
-		return $"{num5} year{((num5 == 1) ? string.Empty : "s")} ago";
+		int years = Math.Max(1, (int)(age.TotalDays / 365.0));
+		return $"{years} year{((years == 1) ? string.Empty : "s")} ago";
 	}
 
 	private static string BuildPrimaryName(Device? device)
@@ -533,7 +492,7 @@ public class FetchedUserRow : INotifyPropertyChanged
 
 	private void Notify(string name)
 	{
-		this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+		PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
 	}
 
 	public string Name { get; set; }

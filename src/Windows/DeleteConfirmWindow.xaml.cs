@@ -13,13 +13,13 @@ public partial class DeleteConfirmWindow : Window
 
 	private void BtnCancel_Click(object sender, RoutedEventArgs e)
 	{
-		base.DialogResult = false;
+		DialogResult = false;
 		Close();
 	}
 
 	private void BtnDelete_Click(object sender, RoutedEventArgs e)
 	{
-		base.DialogResult = true;
+		DialogResult = true;
 		Close();
 	}
 
@@ -27,7 +27,7 @@ public partial class DeleteConfirmWindow : Window
 	{
 		if (e.Key == Key.Escape)
 		{
-			base.DialogResult = false;
+			DialogResult = false;
 			Close();
 		}
 	}
