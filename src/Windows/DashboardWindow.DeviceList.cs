@@ -40,7 +40,7 @@ namespace JalsaVia.Windows
             if (changed)
             {
                 try { _sessionStore.Save(_session); }
-                catch (Exception ex) { JalsaVia.Security.Logger.Log("[Dashboard] Could not save company names: " + ex.Message); }
+                catch (Exception ex) { Logger.Log("[Dashboard] Could not save company names: " + ex.Message); }
             }
         }
 
@@ -59,7 +59,7 @@ namespace JalsaVia.Windows
 
             _sync.Stop();
             _rows.Clear();
-            _devices = new JalsaVia.Models.Device[0];
+            _devices = new Device[0];
             _discoveryScanRun = false;
             _sync.Start(_session);
 
@@ -96,7 +96,7 @@ namespace JalsaVia.Windows
                 LoadCachedDiscoveredDevices();
             }
 
-            if (_rows.Count == 0 & allowDiscoveryFromLoad)
+            if (_rows.Count == 0 && allowDiscoveryFromLoad)
                 SetDiscovery("Connecting", "Please wait…", false);
 
             try
@@ -143,7 +143,7 @@ namespace JalsaVia.Windows
 
         private async Task ApplyApiDevicesAsync(Device[] devices, bool showDiscoveryWhenEmpty = true, bool refreshStatus = true)
         {
-            _devices = DeduplicateDevices(devices ?? new JalsaVia.Models.Device[0]);
+            _devices = DeduplicateDevices(devices ?? new Device[0]);
             if (refreshStatus)
                 UpdateDeviceReachability(await ProbeConfiguredDeviceReachabilityAsync(_devices));
             RemoveDiscoveredAlreadyConfigured();

@@ -27,12 +27,12 @@ namespace JalsaVia.Windows
 {
     public partial class DashboardWindow : Window
     {
-        private static readonly System.Tuple<string, string>[] WayOptions =
+        private static readonly Tuple<string, string>[] WayOptions =
         {
-            System.Tuple.Create("BIOMAX", "BIOMAX"),
-            System.Tuple.Create("CP PLUS / REALTIME", "CPPLUS"),
-            System.Tuple.Create("ESSL", "ESSL"),
-            System.Tuple.Create("MATRIX", "MATRIX"),
+            Tuple.Create("BIOMAX", "BIOMAX"),
+            Tuple.Create("CP PLUS / REALTIME", "CPPLUS"),
+            Tuple.Create("ESSL", "ESSL"),
+            Tuple.Create("MATRIX", "MATRIX"),
         };
 
         private static readonly TimeSpan ManualSyncUiWatchdog = TimeSpan.FromMinutes(4);
@@ -251,7 +251,7 @@ namespace JalsaVia.Windows
             {
                 if (txtAddName != null) txtAddName.Text = "";
                 if (txtAddIp != null) txtAddIp.Text = "";
-                if (txtAddPort != null) txtAddPort.Text = "4370";
+                if (txtAddPort != null) txtAddPort.Text = DevicePort.Default.ToString();
                 if (txtAddCommKey != null) txtAddCommKey.Text = "0";
                 if (txtAddUsername != null) txtAddUsername.Text = "";
                 if (txtAddPassword != null) txtAddPassword.Password = "";
@@ -263,8 +263,8 @@ namespace JalsaVia.Windows
                 var d = _editingRow.Device;
                 if (txtAddName != null) txtAddName.Text = d.Name ?? "";
                 if (txtAddIp != null) txtAddIp.Text = d.Ip ?? "";
-                if (txtAddPort != null) txtAddPort.Text = (d.Port > 0 ? d.Port : 4370).ToString();
-                if (txtAddCommKey != null) txtAddCommKey.Text = (d.CommKey ?? "0").ToString();
+                if (txtAddPort != null) txtAddPort.Text = (d.Port > 0 ? d.Port : DevicePort.Default).ToString();
+                if (txtAddCommKey != null) txtAddCommKey.Text = d.CommKey ?? "0";
 
                 if (cmbAddWay != null)
                 {
@@ -361,10 +361,9 @@ namespace JalsaVia.Windows
 
             var name = txtAddName?.Text.Trim() ?? "";
             var ip = txtAddIp?.Text.Trim() ?? "";
-            var selectedWayObj = cmbAddWay?.SelectedItem;
-            var selectedWayStr = selectedWayObj as string ?? selectedWayObj?.ToString() ?? "";
+            var selectedWayStr = cmbAddWay?.SelectedItem?.ToString() ?? "";
             var way = WayOptions.FirstOrDefault(x => x.Item1 == selectedWayStr)?.Item2 ?? selectedWayStr;
-            var port = txtAddPort?.Text.Trim() ?? "4370";
+            var port = txtAddPort?.Text.Trim() ?? DevicePort.Default.ToString();
             var commKey = txtAddCommKey?.Text.Trim() ?? "0";
             var username = txtAddUsername?.Text.Trim() ?? "";
             var password = txtAddPassword?.Password ?? "";
@@ -457,11 +456,10 @@ namespace JalsaVia.Windows
                 return;
             }
 
-            DashboardWindow.AddDeviceRequest? device;
+            AddDeviceRequest? device;
             if (usesSqlFields)
             {
-                var dbVal = (txtAddSqlDatabaseName?.Text.Trim() ?? "").Trim();
-                device = new DashboardWindow.AddDeviceRequest
+                device = new AddDeviceRequest
                 {
                     DeviceName = name,
                     Ipaddress = ip,
@@ -472,13 +470,13 @@ namespace JalsaVia.Windows
                     Username = username,
                     Password = password,
                     CorporateId = corporateId,
-                    SqlDatabaseName = dbVal,
+                    SqlDatabaseName = sqlNameText,
                     IsEdit = _editingRow != null
                 };
             }
             else
             {
-                device = new DashboardWindow.AddDeviceRequest
+                device = new AddDeviceRequest
                 {
                     DeviceName = name,
                     Ipaddress = ip,
@@ -489,7 +487,7 @@ namespace JalsaVia.Windows
                     Username = username,
                     Password = password,
                     CorporateId = null,
-                    SqlDatabaseName = JalsaVia.Security.SystemDatabaseDeriver.EmptySqlInput,
+                    SqlDatabaseName = SystemDatabaseDeriver.EmptySqlInput,
                     IsEdit = _editingRow != null
                 };
             }
@@ -499,8 +497,8 @@ namespace JalsaVia.Windows
         private async void BtnAddDelete_Click(object sender, RoutedEventArgs e)
         {
             var device = _editingRow?.Device; if (device == null) return;
-            if (!BranchDeviceGroup(device)) { SetDeviceScanMessage("Caution", "Device group is not configured for this sub-branch."); return; }
-            if (!BranchExpectedDbName(device.CompanyId)) { SetDeviceScanMessage("Caution", $"Unable to detect Company DB for CompanyId {device.CompanyId}."); return; }
+            if (!IsDeviceGroupConfigured(device)) { SetDeviceScanMessage("Caution", "Device group is not configured for this sub-branch."); return; }
+            if (!IsCompanyDbKnown(device.CompanyId)) { SetDeviceScanMessage("Caution", $"Unable to detect Company DB for CompanyId {device.CompanyId}."); return; }
             if (new DeleteConfirmWindow(device.Name) { Owner = this }.ShowDialog() != true) return;
             try
             {
@@ -508,7 +506,7 @@ namespace JalsaVia.Windows
             }
             catch (Exception ex)
             {
-                if (!BranchNotFoundError(ex.Message)) { SetDeviceScanMessage("Caution", ex.Message); return; }
+                if (!IsDeviceGroupNotFoundError(ex.Message)) { SetDeviceScanMessage("Caution", ex.Message); return; }
                 try
                 {
                     await _deviceGroupService.EnsureTableAsync();
@@ -516,13 +514,13 @@ namespace JalsaVia.Windows
                 }
                 catch (Exception ex2) { SetDeviceScanMessage("Caution", ex2.Message); return; }
             }
-            DeviceCredentialStore.RemoveCredentials(device.Id); await UploadDeviceInformationAsync(); ClosePanel(); await StartDeviceDiscoveryAsync();
+            DeviceCredentialStore.RemoveCredentials(device.Id); await ReloadDeviceListAsync(); ClosePanel(); await StartDeviceDiscoveryAsync();
         }
 
-        private async Task SaveDeviceAsync(DashboardWindow.AddDeviceRequest input)
+        private async Task SaveDeviceAsync(AddDeviceRequest input)
         {
-            if (!BranchDeviceGroup(input)) { SetDeviceScanMessage("Caution", "Device group is not configured for this sub-branch."); return; }
-            if (!BranchExpectedDbName(_session!.CompanyId)) { SetDeviceScanMessage("Caution", $"Unable to detect Company DB for CompanyId {_session!.CompanyId}."); return; }
+            if (!IsDeviceGroupConfigured(input)) { SetDeviceScanMessage("Caution", "Device group is not configured for this sub-branch."); return; }
+            if (!IsCompanyDbKnown(_session!.CompanyId)) { SetDeviceScanMessage("Caution", $"Unable to detect Company DB for CompanyId {_session!.CompanyId}."); return; }
             try
             {
                 if (input.IsEdit)
@@ -539,7 +537,7 @@ namespace JalsaVia.Windows
             }
             catch (Exception ex)
             {
-                if (!BranchNotFoundError(ex.Message)) { SetDeviceScanMessage("Caution", ex.Message); return; }
+                if (!IsDeviceGroupNotFoundError(ex.Message)) { SetDeviceScanMessage("Caution", ex.Message); return; }
                 try
                 {
                     await _deviceGroupService.EnsureTableAsync();
@@ -557,7 +555,7 @@ namespace JalsaVia.Windows
                 }
                 catch (Exception ex2) { SetDeviceScanMessage("Caution", ex2.Message); return; }
             }
-            await UploadDeviceInformationAsync(); ClosePanel(); await StartDeviceDiscoveryAsync();
+            await ReloadDeviceListAsync(); ClosePanel(); await StartDeviceDiscoveryAsync();
         }
 
         public sealed class AddDeviceRequest
@@ -566,13 +564,13 @@ namespace JalsaVia.Windows
             public string Ipaddress { get; init; } = "";
             public string Way { get; init; } = device_way.ESSL.ToString();
             public string DeviceId { get; init; } = "";
-            public string Port { get; init; } = DeviceProbeTimeout.DefaultPort.ToString();
+            public string Port { get; init; } = DevicePort.Default.ToString();
             public string CommKey { get; init; } = "0";
             public string Username { get; init; } = "";
             public string CorporateId { get; init; } = "";
             public string Password { get; init; } = "";
             /// <summary>Stored as submitted (e.g. <c>TEST_CPP</c> when user typed that), not normalized with SP_/DB_.</summary>
-            public string SqlDatabaseName { get; init; } = JalsaVia.Security.SystemDatabaseDeriver.EmptySqlInput;
+            public string SqlDatabaseName { get; init; } = SystemDatabaseDeriver.EmptySqlInput;
 
             public bool IsEdit { get; init; }
 

@@ -31,9 +31,9 @@ namespace JalsaVia.Windows
 
     public enum device_way { BIOMAX, CPPLUS, ESSL, MATRIX }
 
-    public static class DeviceProbeTimeout
+    public static class DevicePort
     {
-        public const int DefaultPort = 4370;
+        public const int Default = 4370;
     }
 
     public class MgmtColumnSortSnapshot
@@ -390,7 +390,7 @@ namespace JalsaVia.Windows
             _addPanelShowsCpPlusFields = way is "CPPLUS" or "BIOMAX";
             pnlAddCpPlusFields.Visibility = _addPanelShowsCpPlusFields ? Visibility.Visible : Visibility.Collapsed;
             if (_editingRow == null)
-                txtAddPort.Text = way switch { "CPPLUS" => "5005", "BIOMAX" => "1433", _ => DeviceProbeTimeout.DefaultPort.ToString() };
+                txtAddPort.Text = way switch { "CPPLUS" => "5005", "BIOMAX" => "1433", _ => DevicePort.Default.ToString() };
         }
 
         private static string DefaultSqlDatabaseText() => new Device().EffectiveSqlDatabaseName;
@@ -445,17 +445,17 @@ namespace JalsaVia.Windows
             text.Length <= 253 && Regex.IsMatch(text, @"^(?=.*[A-Za-z])([A-Za-z0-9]([A-Za-z0-9-]{0,61}[A-Za-z0-9])?)(\.[A-Za-z0-9]([A-Za-z0-9-]{0,61}[A-Za-z0-9])?)*$");
 
         // Crew keeps the devices per company: a device can be saved whenever a company is active.
-        private bool BranchDeviceGroup(Device device) => _session.CompanyId > 0;
+        private bool IsDeviceGroupConfigured(Device device) => _session.CompanyId > 0;
 
-        private bool BranchDeviceGroup(AddDeviceRequest request) => _session.CompanyId > 0;
+        private bool IsDeviceGroupConfigured(AddDeviceRequest request) => _session.CompanyId > 0;
 
-        private static bool BranchExpectedDbName(int companyId) => companyId > 0;
+        private static bool IsCompanyDbKnown(int companyId) => companyId > 0;
 
-        private static bool BranchNotFoundError(string message) =>
+        private static bool IsDeviceGroupNotFoundError(string message) =>
             message?.IndexOf("device group not found", StringComparison.OrdinalIgnoreCase) >= 0;
 
         /// <summary>After a save or delete in Crew, shows the device list as Crew now has it.</summary>
-        private Task UploadDeviceInformationAsync() => LoadDevicesAsync(force: true, allowDiscovery: false);
+        private Task ReloadDeviceListAsync() => LoadDevicesAsync(force: true, allowDiscovery: false);
 
         // ── Fetch users (ESSL) ──────────────────────────────────────────────
 

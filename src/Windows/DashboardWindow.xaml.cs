@@ -161,7 +161,7 @@ namespace JalsaVia.Windows
             }
             catch (Exception ex)
             {
-                JalsaVia.Security.Logger.Log("[Dashboard] Failed to open portal.example: " + ex.Message);
+                Logger.Log("[Dashboard] Failed to open portal.example: " + ex.Message);
             }
         }
 
@@ -169,11 +169,11 @@ namespace JalsaVia.Windows
         {
             try
             {
-                string baseDir = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) ?? ".";
-                string logoPath = System.IO.Path.Combine(baseDir, "Resources", "header-logo.png");
-                if (!System.IO.File.Exists(logoPath))
+                string baseDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? ".";
+                string logoPath = Path.Combine(baseDir, "Resources", "header-logo.png");
+                if (!File.Exists(logoPath))
                 {
-                    JalsaVia.Security.Logger.Log("[Dashboard] Header logo not applied: " + logoPath + " does not exist.");
+                    Logger.Log("[Dashboard] Header logo not applied: " + logoPath + " does not exist.");
                     return;
                 }
 
@@ -187,7 +187,7 @@ namespace JalsaVia.Windows
             }
             catch (Exception ex)
             {
-                JalsaVia.Security.Logger.Log("[Dashboard] Failed to load header logo: " + ex.Message);
+                Logger.Log("[Dashboard] Failed to load header logo: " + ex.Message);
             }
         }
 
@@ -312,7 +312,7 @@ namespace JalsaVia.Windows
                 if (entry.CompanyId <= 0) continue;
                 if (!tenantsByTenantId.TryGetValue(entry.TenantId, out var membership))
                 {
-                    JalsaVia.Security.Logger.Log(
+                    Logger.Log(
                         $"[Dashboard] Skipping company \"{entry.CompanyName}\" (id={entry.CompanyId}): " +
                         $"tenantId={entry.TenantId} not found among this session's tenants.");
                     continue;
@@ -383,7 +383,7 @@ namespace JalsaVia.Windows
 
             foreach (var (hidden, _) in results.Where(r => !r.allowed))
             {
-                JalsaVia.Security.Logger.Log(
+                Logger.Log(
                     $"[Dashboard] Hiding company {hidden.CompanyId} from the picker: no Super Admin or Attendance write access there.");
             }
 
