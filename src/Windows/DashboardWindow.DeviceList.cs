@@ -82,7 +82,7 @@ namespace JalsaVia.Windows
             }
 
             if (!force && _lastDeviceLoadStarted != DateTime.MinValue &&
-                DateTime.Now - _lastDeviceLoadStarted < TimeSpan.FromSeconds(8))
+                DateTime.Now - _lastDeviceLoadStarted < TimeSpan.FromSeconds(MinDeviceLoadSpacingSeconds))
             {
                 return;
             }
@@ -287,7 +287,7 @@ namespace JalsaVia.Windows
                 string errorMessage = null;
                 try
                 {
-                    using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(12)))
+                    using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(DeviceValidationTimeoutSeconds)))
                     {
                         reachable = await ProbeSingleDeviceReachabilityAsync(device, cts.Token);
                         if (!reachable)
@@ -607,7 +607,7 @@ namespace JalsaVia.Windows
             string errorMessage = null;
             try
             {
-                using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(12)))
+                using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(DeviceValidationTimeoutSeconds)))
                 {
                     var reachable = await ProbeSingleDeviceReachabilityAsync(device, cts.Token);
                     SetDeviceReachability(device, reachable);
