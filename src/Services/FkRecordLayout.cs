@@ -1,7 +1,3 @@
-using JalsaVia.Models;
-using Microsoft.Data.SqlClient;
-using Newtonsoft.Json;
-
 namespace JalsaVia.Services
 {
     public enum FkRecordLayout

@@ -15,7 +15,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
-using Microsoft.Data.SqlClient;
 using System.ComponentModel;
 using Newtonsoft.Json;
 using JalsaVia.Models;
